@@ -9,6 +9,8 @@ using AntiChatter.Localization;
 using AntiChatter.UI;
 using MelonLoader;
 
+[assembly: MelonInfo(typeof(AntiChatter.AntiChatterMod), "AntiChatter", AntiChatter.AntiChatterMod.ModVersion, "AntiChatter")]
+
 namespace AntiChatter;
 
 public sealed class AntiChatterMod : MelonMod
