@@ -1,7 +1,8 @@
 // Stand-in for the game's global state and services: ADOBase's accessors, GCS, RDC, RDString,
 // Persistence, the controller's States, the difficulty and its hit margin (scrMisc), and the
-// scene loader that builds the editor and game scenes.
+// editor's string helper.
 using System;
+using TMPro;
 using UnityEngine;
 
 public enum States { None, Start, Countdown, PlayerControl, Fail, Fail2, Won, Done }
@@ -19,8 +20,11 @@ public static class ADOBase
     public static scrLevelMaker lm => scrLevelMaker.instance;
     public static SceneLoader loader => SceneLoader.instance;
 
-    /// <summary>The .adofai file of the level open in the editor; empty when it was never saved.</summary>
+    /// <summary>The .adofai file of the open level; empty when the editor's level was never saved.</summary>
     public static string levelPath = "";
+    /// <summary>Levels shipped with the game or its bundles; the stand-in opens custom files only.</summary>
+    public static bool isInternalLevel => false;
+    public static bool isBundleLevel => false;
 }
 
 /// <summary>Settings carried across scene loads.</summary>
@@ -29,22 +33,45 @@ public static class GCS
     public static Difficulty difficulty = Difficulty.Normal;
     public static int checkpointNum;
     public static string[] customLevelPaths;
+    public static string customLevelId;
+    public static int customLevelIndex;
+    public static float nextSpeedRun = 1f;
 }
 
-/// <summary>Debug switches; auto plays every floor on its beat.</summary>
+/// <summary>Debug switches: auto plays every floor on its beat, debug shows the debug text.</summary>
 public static class RDC
 {
     public static bool auto;
+    public static bool debug;
 }
+
+public enum SkipIntroBehavior { Normal, Skip }
 
 public static class Persistence
 {
     public static SystemLanguage language = SystemLanguage.English;
+    /// <summary>Normal plays the countdown ticks before the song; Skip leaves them out.</summary>
+    public static SkipIntroBehavior skipIntroBehavior { get; set; } = SkipIntroBehavior.Normal;
+
+    /// <summary>The player's planet colour: red for the fire planet, otherwise the ice planet's blue.</summary>
+    public static PlanetColor GetPlayerColor(bool red) => new(red ? Color.red : Color.blue);
+}
+
+public static class RDEditorUtils
+{
+    public static bool IsNullOrEmpty(string s) => string.IsNullOrEmpty(s);
+}
+
+/// <summary>The fonts the game's texts use.</summary>
+public class FontData
+{
+    public TMP_FontAsset fontTMP = TMP_FontAsset.CreateFontAsset("Game Font");
 }
 
 public static class RDString
 {
     public static SystemLanguage language { get; set; } = SystemLanguage.English;
+    public static FontData fontData = new();
 
     /// <summary>Reads the saved language.</summary>
     public static void Setup() => language = Persistence.language;

@@ -1,15 +1,24 @@
 // Stand-in for the game's gameplay objects: the controller with its states and input step, the
-// conductor's clock, and the players who hit floors and hold keys on hold floors. Each hit, hold
-// end and state change is written to the log.
+// conductor's clock and its scheduled sounds, and the players who land on floors (by key, or on
+// each floor's beat with autoplay) and hold keys on hold floors. Each hit, hold end, state change
+// and level end is written to the log.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using MonsterLove.StateMachine;
+using TMPro;
 using UnityEngine;
 
 public class scrConductor : MonoBehaviour
 {
+    /// <summary>The player's timing settings.</summary>
+    public class InputPreset
+    {
+        public int inputOffset;
+    }
+
     public static scrConductor instance;
+    public static InputPreset currentPreset = new();
     public AudioSource song;
     public double bpm = 100;
     public double crotchetAtStart = 0.6;
@@ -20,6 +29,7 @@ public class scrConductor : MonoBehaviour
     public bool separateCountdownTime = true;
     public int adjustedCountdownTicks = 4;
     public bool hasSongStarted;
+    public int outputSampleRate;
 
     public double dspTime => AudioSettings.dspTime;
     public float pitch => song != null ? song.pitch : 1f;
@@ -27,8 +37,8 @@ public class scrConductor : MonoBehaviour
     /// <summary>The DSP time at which the song begins: after the countdown ticks.</summary>
     public double SongStartDsp => dspTimeSong + (separateCountdownTime ? crotchetAtStart / pitch * adjustedCountdownTicks : 0);
 
-    /// <summary>Level time in seconds since the first beat, at the song's speed.</summary>
-    public double songposition => (dspTime - SongStartDsp) * pitch - offsetSeconds;
+    /// <summary>The DSP time of a beat counted from the first floor.</summary>
+    public double BeatDsp(double beat) => SongStartDsp + (offsetSeconds + beat * 60.0 / bpm) / pitch;
 
     private void Awake() => instance = this;
 
@@ -37,30 +47,51 @@ public class scrConductor : MonoBehaviour
         bpm = level.bpm;
         crotchetAtStart = 60.0 / level.bpm;
         offsetSeconds = level.offset / 1000.0;
-        adjustedCountdownTicks = level.countdownTicks;
+        adjustedCountdownTicks = Persistence.skipIntroBehavior == SkipIntroBehavior.Normal ? level.countdownTicks : 0;
         song.pitch = (float)(level.pitch / 100.0);
     }
 
+    /// <summary>Starts the level now: the countdown ticks, then the song.</summary>
     public void StartMusic()
     {
         dspTimeSong = dspTime;
+        for (int i = 0; i < adjustedCountdownTicks; i++)
+            AudioManager.Instance.Play("sndKick", dspTimeSong + i * crotchetAtStart / pitch, 1f);
         song.PlayScheduled(SongStartDsp);
     }
 
+    /// <summary>Plays a sound from time until endTime, looping it.</summary>
+    public void PlayWithEndTime(string snd, double time, double endTime, float volume, int priority)
+    {
+        var source = AudioManager.Instance.MakeSource(AudioManager.Instance.FindOrLoadAudioClip(snd, null, false), priority);
+        source.volume = volume;
+        source.loop = true;
+        source.PlayScheduled(time);
+        source.SetScheduledEndTime(endTime);
+    }
+
+    internal void UpdateCurrentAudioOutput() => outputSampleRate = AudioSettings.outputSampleRate;
+
     private void Update()
     {
+        UpdateCurrentAudioOutput();
         if (!hasSongStarted && dspTimeSong > 0 && dspTime >= SongStartDsp) hasSongStarted = true;
     }
 }
 
-public class PlanetarySystem
+/// <summary>Converts between the async input clock and the DSP clock.</summary>
+public static class AsyncInputUtils
 {
-    public double speed = 1;
+    public static void UpdateOffsetTime()
+    {
+        AsyncInputManager.offsetTick = AsyncInputManager.currFrameTick - (long)(AudioSettings.dspTime * 1e7);
+        AsyncInputManager.offsetTickUpdated = true;
+    }
 }
 
 /// <summary>
-/// A player: lands on the next floor at each press, and on a hold floor keeps the pressing key in
-/// holdKeys until it is released or the hold completes.
+/// A player: lands on the next floor at each press (or on its beat with autoplay), and on a hold
+/// floor keeps the pressing key in holdKeys until it is released or the hold completes.
 /// </summary>
 public class scrPlayer
 {
@@ -76,7 +107,7 @@ public class scrPlayer
         long tick = targetTick ?? AsyncInputManager.currFrameTick;
         var controller = scrController.instance;
         if (controller.state == States.PlayerControl && !RDC.auto)
-            foreach (var key in controller.PressedKeys()) Hit(key, tick);
+            foreach (var key in controller.PressedKeys()) Hit(key, tick, AudioSettings.dspTime);
 
         if (holdKeys.Count == 0 || currFloor == null || currFloor.holdLength < 0) return;
         currFloor.holdCompletion = HoldProgress(tick);
@@ -84,16 +115,31 @@ public class scrPlayer
         UpdateHoldBehavior();
     }
 
-    private void Hit(AnyKeyCode key, long tick)
+    /// <summary>With autoplay, lands on every floor whose beat has come.</summary>
+    internal void AutoPlay()
+    {
+        var conductor = scrConductor.instance;
+        while (currFloor?.nextfloor != null && conductor.BeatDsp(currFloor.nextfloor.entryBeat) <= conductor.dspTime)
+            Hit(null, AsyncInputManager.currFrameTick, conductor.BeatDsp(currFloor.nextfloor.entryBeat));
+    }
+
+    /// <summary>
+    /// Lands on the next floor: the hit sound at the hit's DSP time, its judgement, and on a hold
+    /// floor a hold of the pressing key (autoplay, with no key, holds by itself).
+    /// </summary>
+    private void Hit(AnyKeyCode? key, long tick, double dsp)
     {
         var next = currFloor?.nextfloor;
         if (next == null) return;
         currFloor = next;
         holdKeys.Clear();
-        Debug.Log($"[Game] Hit floor {next.seqID} key {key} at {(tick - SceneLoader.BootTick) / 10000.0:F1} ms");
-        if (next.holdLength < 0) return;
+        Debug.Log($"[Game] Hit floor {next.seqID} key {(key?.ToString() ?? "auto")} at {(tick - SceneLoader.BootTick) / 10000.0:F1} ms");
+        AudioManager.Instance.Play("sndHit", dsp, 1f);
+        if (scrHitTextManager.instance) scrHitTextManager.instance.ShowHitText("Perfect!", next);
+        if (next.nextfloor == null) scrController.instance.OnLandOnPortal();
+        if (next.holdLength < 0 || key == null) return;
         next.holdCompletion = 0f;
-        holdKeys.Add(key);
+        holdKeys.Add(key.Value);
         _holdStartTick = tick;
     }
 
@@ -153,7 +199,8 @@ public class scrPlayerManager : MonoBehaviour
 
 /// <summary>
 /// Runs the level: waits in Start for a key, counts in, then in PlayerControl turns the frame's
-/// key input into player updates until the last floor is reached (Done).
+/// key input (or autoplay) into player updates until the portal at the last floor (Done). Escape
+/// pauses; a key after the end travels on through the portal.
 /// </summary>
 public class scrController : MonoBehaviour
 {
@@ -163,18 +210,28 @@ public class scrController : MonoBehaviour
     public static scrController instance;
     public bool gameworld;
     public bool requireHolding = true;
+    public bool noFail, noFailInfiniteMargin, paused, audioPaused, levelWasSkipped;
     public scrPlayer playerOne;
+    public TextMeshProUGUI txtCongrats, txtAprilCongrats, txtAllStrictClear;
+    public DetailedResults detailedResults;
+    private bool disableCongratsMessage;
     private readonly StateMachine<States> _stateMachine = new();
     private int frameOnAsyncInputDetected;
     private readonly List<KeyCode> _pressedKeys = new();
     internal readonly List<KeyCode> ReleasedKeys = new();
 
     public States state => _stateMachine.State;
+    public scrFloor currFloor => playerOne?.currFloor;
 
     private void Awake()
     {
         instance = this;
         _stateMachine.Changed += s => Debug.Log("[Game] State " + s);
+        txtCongrats = Make.Child<TextMeshProUGUI>(transform, "txtCongrats");
+        txtAprilCongrats = Make.Child<TextMeshProUGUI>(transform, "txtAprilCongrats");
+        txtAllStrictClear = Make.Child<TextMeshProUGUI>(transform, "txtAllStrictClear");
+        detailedResults = Make.Child<DetailedResults>(transform, "DetailedResults");
+        foreach (var t in new[] { txtCongrats, txtAprilCongrats, txtAllStrictClear }) t.gameObject.SetActive(false);
     }
 
     public void ChangeState(States s) => _stateMachine.ChangeState(s);
@@ -184,25 +241,75 @@ public class scrController : MonoBehaviour
         ? AsyncInputManager.keyDownMask.Select(k => new AnyKeyCode(k)).ToList()
         : _pressedKeys.Select(k => new AnyKeyCode(k)).ToList();
 
+    /// <summary>Asks the conductor to follow a changed audio output device.</summary>
+    public static void CheckForAudioOutputChange()
+    {
+        if (scrConductor.instance) scrConductor.instance.UpdateCurrentAudioOutput();
+    }
+
     private void Update()
     {
         AsyncInputManager.currFrameTick = SceneLoader.BootTick + (long)(Time.unscaledTimeAsDouble * TimeSpan.TicksPerSecond);
+        if (AsyncInputManager.isActive) AsyncInputUtils.UpdateOffsetTime();
+        if (Input.GetKeyDown(KeyCode.Escape)) TogglePauseGame();
+        if (paused) return;
         UpdateInput();
 
         var conductor = scrConductor.instance;
-        if (state == States.Start && scrPlayerManager.instance.AnyValidInputWasTriggered())
-        {
-            conductor.StartMusic();
-            ChangeState(States.Countdown);
-        }
         if (state == States.Countdown && conductor.dspTime >= conductor.SongStartDsp)
             ChangeState(States.PlayerControl);
-        if (state == States.PlayerControl && playerOne.currFloor?.nextfloor == null && playerOne.holdKeys.Count == 0)
-        {
-            ChangeState(States.Done);
-            Debug.Log("[Game] Level end");
-        }
+        if (state == States.PlayerControl && RDC.auto)
+            foreach (var player in scrPlayerManager.instance.players) player.AutoPlay();
     }
+
+    /// <summary>A key pressed while the level waits starts it; one pressed after its end travels on.</summary>
+    private void LateUpdate()
+    {
+        if (paused) return;
+        bool anyKey = scrPlayerManager.instance.AnyValidInputWasTriggered();
+        if (state == States.Start && anyKey)
+        {
+            scrConductor.instance.StartMusic();
+            ChangeState(States.Countdown);
+        }
+        else if (state == States.Done && anyKey && !RDC.auto)
+            PortalTravelAction();
+    }
+
+    public void TogglePauseGame()
+    {
+        paused = !paused;
+        audioPaused = paused;
+        Debug.Log(paused ? "[Game] Paused" : "[Game] Resumed");
+    }
+
+    /// <summary>The player reached the portal: the congratulations, the results and the lanterns, then Done.</summary>
+    internal void OnLandOnPortal()
+    {
+        if (!disableCongratsMessage)
+        {
+            txtCongrats.text = "Congratulations!";
+            txtCongrats.gameObject.SetActive(true);
+        }
+        detailedResults.Show();
+        if (scrUIController.instance) scrUIController.instance.ShowEndscreenLanterns();
+        if (scrMistakesManager.instance) scrMistakesManager.instance.SaveCustom();
+        ChangeState(States.Done);
+        Debug.Log("[Game] Level end");
+    }
+
+    /// <summary>Leaves the finished level through the portal, back to the menu.</summary>
+    private void PortalTravelAction() => ADOBase.loader.LoadSceneWithTransition(WipeDirection.Right, "scnLevelSelect");
+
+    private void OnPlayerDied()
+    {
+        if (noFail) return;
+        FailAction();
+    }
+
+    private void FailAction() => ChangeState(States.Fail);
+
+    private void Fail2Action() => ChangeState(States.Fail2);
 
     /// <summary>
     /// Async: drains the SkyHook queue into the key masks and processes them at the first event's

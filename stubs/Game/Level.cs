@@ -25,6 +25,11 @@ public class LevelData
     public Dictionary<int, int> holds = new();
     public LevelSettings miscSettings = new(null);
     public string songFilename = "";
+    /// <summary>The song file next to the level, or null when the level names none.</summary>
+    public string songPath;
+    public Color backgroundColor = Color.black;
+    /// <summary>The image of each decoration, relative to the level's folder.</summary>
+    public List<string> decorations = new();
     public double bpm = 100;
     public double offset;
     public double pitch = 100;
@@ -43,6 +48,11 @@ public class LevelData
         data.miscSettings = new LevelSettings(json["settings"] as JObject);
         var s = data.miscSettings;
         data.songFilename = s.GetString("songFilename");
+        if (data.songFilename.Length > 0) data.songPath = Path.Combine(Path.GetDirectoryName(path) ?? "", data.songFilename);
+        if (uint.TryParse(s.GetString("backgroundColor"), System.Globalization.NumberStyles.HexNumber, null, out var rgb))
+            data.backgroundColor = new Color32((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb, 255);
+        if (json["decorations"] is JArray decorations)
+            foreach (var d in decorations) data.decorations.Add((string)d["decorationImage"] ?? "");
         data.bpm = s.GetDouble("bpm", 100);
         data.offset = s.GetDouble("offset", 0);
         data.pitch = s.GetDouble("pitch", 100);
@@ -61,6 +71,8 @@ public class scrLevelMaker : MonoBehaviour
 {
     public static scrLevelMaker instance;
     public List<scrFloor> listFloors = new();
+    /// <summary>Keeps the difficulty selector hidden.</summary>
+    public bool hideDifficultyUI;
     public LevelData levelData = new();
 
     private void Awake() => instance = this;
@@ -79,9 +91,15 @@ public class scrLevelMaker : MonoBehaviour
         {
             var go = new GameObject("Floor " + i);
             go.transform.SetParent(transform, false);
+            go.transform.localPosition = new Vector3(i, 0);
             var floor = go.AddComponent<scrFloor>();
             floor.seqID = i;
             floor.holdLength = data.holds.TryGetValue(i, out var hold) ? hold : -1;
+            if (floor.holdLength >= 0)
+            {
+                floor.holdRenderer = Make.Child<scrHoldRenderer>(go.transform, "HoldRenderer");
+                floor.holdRenderer.m_meshRenderer = floor.holdRenderer.gameObject.AddComponent<MeshRenderer>();
+            }
             double prev = i == 0 ? 0 : data.angleData[i - 1];
             double next = i < data.angleData.Count ? data.angleData[i] : prev;
             double turn = ((180 + prev - next) % 360 + 360) % 360;
@@ -92,6 +110,7 @@ public class scrLevelMaker : MonoBehaviour
             if (i > 0) listFloors[i - 1].nextfloor = floor;
             listFloors.Add(floor);
         }
+        listFloors[^1].SpawnPortalParticles();
     }
 }
 
@@ -108,4 +127,34 @@ public class scrFloor : MonoBehaviour
     public double entryBeat;
     public float marginScale = 1f;
     public scrFloor nextfloor;
+    public FloorRenderer floorRenderer;
+    public SpriteRenderer legacyFloorSpriteRenderer, iconsprite, outlineSprite, topGlow, bottomGlow;
+    public LineRenderer multiplanetLine;
+    public scrHoldRenderer holdRenderer;
+    public List<PlanetRenderer> dummyPlanets = new();
+
+    private void Awake()
+    {
+        floorRenderer = gameObject.AddComponent<FloorRenderer>();
+        floorRenderer.renderer = gameObject.AddComponent<SpriteRenderer>();
+        legacyFloorSpriteRenderer = Make.Child<SpriteRenderer>(transform, "LegacySprite");
+        iconsprite = Make.Child<SpriteRenderer>(transform, "Icon");
+        outlineSprite = Make.Child<SpriteRenderer>(transform, "Outline");
+        topGlow = Make.Child<SpriteRenderer>(transform, "TopGlow");
+        bottomGlow = Make.Child<SpriteRenderer>(transform, "BottomGlow");
+        multiplanetLine = Make.Child<LineRenderer>(transform, "MultiplanetLine");
+    }
+
+    /// <summary>A floor starts culled until the camera shows it; the level's first floors are in view.</summary>
+    private void Start() => enabled = seqID < 16;
+
+    /// <summary>The camera no longer sees the floor, so it stops updating.</summary>
+    public void OnBecameInvisible() => enabled = false;
+
+    /// <summary>Makes the portal's particles at this floor.</summary>
+    internal void SpawnPortalParticles()
+    {
+        var portal = Make.Child<scrPortalParticles>(transform, "PortalParticles");
+        Make.Child<ParticleSystem>(portal.transform, "Glow").gameObject.AddComponent<ParticleSystemRenderer>();
+    }
 }

@@ -335,10 +335,11 @@ namespace O5Kit.Core
 
             var content = new GameObject("Content", typeof(RectTransform));
             content.transform.SetParent(rect, false);
-            var layout = content.AddComponent<VerticalLayoutGroup>();
-            layout.padding = options.Padding;
+            var contentRect = (RectTransform)content.transform;
+            contentRect.offsetMin = new Vector2(options.Padding.left, options.Padding.bottom);
+            contentRect.offsetMax = new Vector2(-options.Padding.right, -options.Padding.top);
 
-            var window = new O5Window(rect, (RectTransform)content.transform, title);
+            var window = new O5Window(rect, contentRect, title);
             if (options.ShowCloseButton)
                 O5Factory.Button(ctx, bar.transform, () => window.CloseRequested?.Invoke(window), "X", options.Id + "_close");
             return window;

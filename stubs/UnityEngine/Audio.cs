@@ -87,6 +87,7 @@ namespace UnityEngine
         public float volume { get; set; } = 1f;
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
+        public int priority { get; set; } = 128;
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         private double Elapsed => Math.Max(0, AudioSettings.dspTime - _startDsp) * pitch + _startOffset;

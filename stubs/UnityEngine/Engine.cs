@@ -19,8 +19,8 @@ namespace UnityEngine
         /// <summary>Set by Application.Quit; the host stops its loop when it is true.</summary>
         public static bool QuitRequested { get; internal set; }
 
-        /// <summary>Raised for every camera render; the rendering stand-in joins here.</summary>
-        internal static event Action RenderPhase;
+        /// <summary>Raised at the start of each frame and at its render; the rendering stand-in joins here.</summary>
+        internal static event Action FrameStart, RenderPhase;
 
         public static void SetKey(KeyCode key, bool down) => Input.Queue(key, down);
 
@@ -38,6 +38,7 @@ namespace UnityEngine
             Time.Advance();
             AudioSettings.Advance(Time.unscaledDeltaTimeInternal);
             Input.BeginFrame();
+            FrameStart?.Invoke();
 
             foreach (var mb in Ordered())
                 if (!mb.Started && mb.isActiveAndEnabled)

@@ -189,6 +189,8 @@ namespace UnityEngine
                 return rt;
             }
 
+            foreach (var required in type.GetCustomAttributes<RequireComponent>(true))
+                if (GetComponent(required.Type) == null) AddComponent(required.Type);
             var c = (Component)Activator.CreateInstance(type, nonPublic: true);
             c.Attach(this);
             Components.Add(c);
@@ -366,8 +368,12 @@ namespace UnityEngine
         public int order { get; }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute { }
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public RequireComponent(Type type) { Type = type; }
+        public Type Type { get; }
+    }
 
     public class MonoBehaviour : Behaviour
     {

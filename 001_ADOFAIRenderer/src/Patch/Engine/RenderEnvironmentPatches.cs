@@ -218,7 +218,7 @@ public static class RenderEnvironmentPatches
         {
             // Relies on the Stage enum order: every stage from PreRender onward forces
             // non-streamed loading.
-            if (RenderManager.Instance && RenderManager.Instance.stage >= RenderManager.Stage.PreRender &&
+            if (RenderManager.Instance && RenderManager.Instance.stage >= RenderStage.PreRender &&
                 RenderManager.Instance.Configuration.AdvancedConfig.ProcessAudio)
                 stream = false;
         }

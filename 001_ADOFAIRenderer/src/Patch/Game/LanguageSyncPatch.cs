@@ -14,7 +14,7 @@ internal static class LanguageSyncPatch
 	public static void OnChangeLanguage(SystemLanguage language)
 	{
 		// Every game language change is copied into the plug-in's localization.
-		Localization.LocalizationManager.SetLanguage(language, force: true);
+		Localization.LocalizationManager.SetLanguage(language, notify: true);
 	}
 
 	[HarmonyPatch("Setup")]
@@ -22,6 +22,6 @@ internal static class LanguageSyncPatch
 	public static void OnSetup()
 	{
 		// After Setup, the plug-in takes the game's current language.
-		Localization.LocalizationManager.SetLanguage(RDString.language, force: true);
+		Localization.LocalizationManager.SetLanguage(RDString.language, notify: true);
 	}
 }

@@ -101,6 +101,9 @@ internal sealed class DecodeStream : IDisposable
 		return 0;
 	}
 
+	// SKELETON: to be written.
+	public void Fill(long startOutFrame, int frames, float[] dest) => throw new NotImplementedException();
+
 	public void Dispose()
 	{
 		_resampler?.Dispose();

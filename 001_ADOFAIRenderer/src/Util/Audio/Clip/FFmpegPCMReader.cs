@@ -40,6 +40,9 @@ internal sealed class FFmpegPCMReader : IPCMReader
 	public int SeekCount { get; private set; }
 	public bool IsForwardOnly => false;
 
+	// SKELETON: to be written.
+	public FFmpegPCMReader(string path) => throw new NotImplementedException();
+
 	// Reads every packet once to find the first audio PTS and the summed audio
 	// duration, then rewinds to the first packet.
 	private unsafe void ScanPackets(out long firstPts, out long frames)
