@@ -124,7 +124,7 @@ public class PlanetarySystem
 
 public class FloorRenderer : MonoBehaviour
 {
-    public new Renderer renderer;
+    public Renderer renderer;
 }
 
 /// <summary>The mesh that draws a hold floor's path.</summary>

@@ -73,7 +73,7 @@ public static class Program
         private readonly Dictionary<int, List<string>> _events;
         private readonly List<MelonBase> _melons;
         private readonly Stopwatch _clock = Stopwatch.StartNew();
-        private TimeSpan _due;
+        private TimeSpan _next;
 
         private Session(Dictionary<int, List<string>> events, List<MelonBase> melons)
         {
@@ -118,9 +118,9 @@ public static class Program
             if (_events.TryGetValue(Frame, out var list))
                 foreach (var e in list) Apply(e);
             if (Engine.QuitRequested) return false;
-            _due += TimeSpan.FromSeconds(Engine.FrameStep);
-            if (Time.captureDeltaTime > 0) _due = _clock.Elapsed;
-            else if (_due > _clock.Elapsed) System.Threading.Thread.Sleep(_due - _clock.Elapsed);
+            // A frame starts a frame step after the previous one, or later when that one ran late.
+            if (Time.captureDeltaTime <= 0 && _next > _clock.Elapsed) System.Threading.Thread.Sleep(_next - _clock.Elapsed);
+            _next = (_next > _clock.Elapsed ? _next : _clock.Elapsed) + TimeSpan.FromSeconds(Engine.FrameStep);
             Engine.RunFrame();
             return !Engine.QuitRequested;
         }

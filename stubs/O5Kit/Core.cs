@@ -239,6 +239,7 @@ namespace O5Kit.Core
     public abstract class O5Object : IDisposable
     {
         internal static readonly List<O5Object> Live = new();
+        private static int _tickedFrame = -1;
 
         protected O5Object(O5Context ctx, string id, RectTransform rect)
         {
@@ -269,9 +270,14 @@ namespace O5Kit.Core
             if (blocked != IsBlocked) SetBlocked(blocked);
         }
 
-        /// <summary>Ticks every live object and advances the tweens by the frame's unscaled time.</summary>
+        /// <summary>
+        /// Ticks every live object and advances the tweens by the frame's unscaled time, once a
+        /// frame however many hosts call it.
+        /// </summary>
         public static void TickAll()
         {
+            if (Time.frameCount == _tickedFrame) return;
+            _tickedFrame = Time.frameCount;
             foreach (var o in Live.ToArray())
             {
                 if (!o.Rect) o.Dispose();

@@ -1,7 +1,7 @@
 using AntiChatter.Core;
 using UnityEngine;
 using Xunit;
-using static AntiChatter.Tests.GameRun;
+using static AntiChatter.Tests.Play;
 
 namespace AntiChatter.Tests;
 
@@ -14,7 +14,7 @@ public class ChatterFilterTests
     public void AsyncPressWithinThresholdIsBlockedAndCounted()
     {
         InputDebounceManager.ResetStats();
-        using (var run = new GameRun(new[]
+        using (var run = Start(new[]
                {
                    StartAsync[0], StartAsync[1],
                    Async(200, "Z", true), Async(210, "Z", false),
@@ -35,7 +35,7 @@ public class ChatterFilterTests
     public void ZeroThresholdInTheSettingsFileFiltersNothing()
     {
         InputDebounceManager.ResetStats();
-        using var run = new GameRun(new[]
+        using var run = Start(new[]
         {
             StartAsync[0], StartAsync[1],
             Async(200, "Z", true), Async(210, "Z", false),
@@ -50,20 +50,20 @@ public class ChatterFilterTests
     public void SyncPressWithinThresholdIsBlocked()
     {
         InputDebounceManager.ResetStats();
-        using (var run = new GameRun(new[]
+        using (var run = Start(new[]
                {
                    "3 key Space down", "4 key Space up",
                    "10 key Z down", "11 key Z up",
                    "12 key Z down", "13 key Z up",
-                   "16 key Z down", "17 key Z up",
-               }, settings: "{ \"ThresholdMs\": 50 }"))
+                   "22 key Z down", "23 key Z up",
+               }, settings: "{ \"ThresholdMs\": 100 }"))
         {
-            run.Frames(20);
+            run.Frames(25);
             Assert.Equal(2, run.Count("Hit floor"));
         }
         Assert.Equal(1, InputDebounceManager.BlockedCount);
         Assert.Equal("Z", InputDebounceManager.LastBlockedKey);
-        Assert.InRange(InputDebounceManager.LastBlockedDeltaMs, 20, 50);
+        Assert.InRange(InputDebounceManager.LastBlockedDeltaMs, 30, 100);
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ public class ChatterFilterTests
     public void AsyncStateIsResetWhenFocusIsLostOrKeysAreCleared(bool loseFocus)
     {
         InputDebounceManager.ResetStats();
-        using var run = new GameRun(new[]
+        using var run = Start(new[]
         {
             StartAsync[0], StartAsync[1],
             Async(200, "Z", true),

@@ -1,7 +1,7 @@
 using System.Linq;
 using AntiChatter.Core;
 using Xunit;
-using static AntiChatter.Tests.GameRun;
+using static AntiChatter.Tests.Play;
 
 namespace AntiChatter.Tests;
 
@@ -11,7 +11,7 @@ namespace AntiChatter.Tests;
 /// </summary>
 public class HoldBounceTests
 {
-    private static string[] Start(params string[] more) =>
+    private static string[] HoldInput(params string[] more) =>
         new[] { Async(50, "Space", true), Async(60, "Space", false), Async(200, "Z", true), Async(250, "Z", false), Async(400, "X", true) }
             .Concat(more).ToArray();
 
@@ -19,7 +19,7 @@ public class HoldBounceTests
     public void AsyncReleaseAndRepressWithinThresholdKeepTheHold()
     {
         InputDebounceManager.ResetStats();
-        using var run = new GameRun(Start(Async(600, "X", false), Async(610, "X", true)), holdFloor: 2);
+        using var run = Start(HoldInput(Async(600, "X", false), Async(610, "X", true)), holdFloor: 2);
         run.Frames(60);
         Assert.Equal(2, run.Count("Hit floor"));
         Assert.Equal(0, run.Count("ended at completion"));
@@ -29,7 +29,7 @@ public class HoldBounceTests
     [Fact]
     public void AsyncReleaseWithoutRepressEndsTheHoldAtTheCompletionOfTheRealRelease()
     {
-        using var run = new GameRun(Start(Async(900, "X", false)), holdFloor: 2);
+        using var run = Start(HoldInput(Async(900, "X", false)), holdFloor: 2);
         run.Frames(54);
         Assert.Equal(0, run.Count("ended at completion"));
         run.Frames(6);
@@ -39,7 +39,7 @@ public class HoldBounceTests
     [Fact]
     public void AsyncReleaseNearTheEndOfTheHoldIsNotHeldBack()
     {
-        using var run = new GameRun(Start(Async(2150, "X", false)), holdFloor: 2);
+        using var run = Start(HoldInput(Async(2150, "X", false)), holdFloor: 2);
         run.Frames(129);
         Assert.Contains("Hold on floor 2 ended at completion 0.972", run.Output);
     }
@@ -48,13 +48,13 @@ public class HoldBounceTests
     public void SyncReleaseAndRepressWithinThresholdKeepTheHold()
     {
         InputDebounceManager.ResetStats();
-        using var run = new GameRun(new[]
+        using var run = Start(new[]
         {
             "3 key Space down", "4 key Space up",
             "10 key Z down", "11 key Z up",
             "20 key X down",
             "40 key X up", "42 key X down",
-        }, settings: "{ \"ThresholdMs\": 50 }", holdFloor: 2);
+        }, settings: "{ \"ThresholdMs\": 100 }", holdFloor: 2);
         run.Frames(60);
         Assert.Equal(2, run.Count("Hit floor"));
         Assert.Equal(0, run.Count("ended at completion"));

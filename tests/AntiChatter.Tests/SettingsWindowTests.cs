@@ -4,7 +4,7 @@ using AntiChatter.Core;
 using TMPro;
 using UnityEngine;
 using Xunit;
-using static AntiChatter.Tests.GameRun;
+using static AntiChatter.Tests.Play;
 
 namespace AntiChatter.Tests;
 
@@ -16,7 +16,7 @@ public class SettingsWindowTests
     public void HotkeyAndControlsChangeAndSaveTheSettingsWhichTheNextStartReads()
     {
         string root;
-        using (var run = new GameRun(new[]
+        using (var run = Start(new[]
                {
                    "3 key F8 down", "4 key F8 up",
                    "6 set antichatter_threshold_ms 12.3",
@@ -39,14 +39,14 @@ public class SettingsWindowTests
             Assert.Contains("\"ThresholdMs\": 12.3", File.ReadAllText(Path.Combine(root, "UserData", "AntiChatter", "Settings.json")));
             Assert.Null(GameObject.Find("antichatter_window"));
         }
-        using (var again = new GameRun(new string[0], root))
+        using (var again = Start(new string[0], root))
             Assert.Contains("(Enabled=False, Threshold=12.3ms, HoldBounceProtection=False, ToggleKey=F8)", again.Output);
     }
 
     [Fact]
     public void ResetStatsZeroesTheBlockedCount()
     {
-        using var run = new GameRun(new[]
+        using var run = Start(new[]
         {
             Async(50, "Space", true), Async(60, "Space", false),
             Async(200, "Z", true), Async(210, "Z", false), Async(220, "Z", true), Async(230, "Z", false),
@@ -65,7 +65,7 @@ public class SettingsWindowTests
     [Fact]
     public void WindowTextsFollowTheGameLanguage()
     {
-        using var run = new GameRun(new[] { "3 key F8 down", "4 key F8 up" });
+        using var run = Start(new[] { "3 key F8 down", "4 key F8 up" });
         run.Frames(5);
         Assert.Equal("Filter key chatter", Text("antichatter_enabled/Label"));
         RDString.ChangeLanguage(SystemLanguage.Korean);
@@ -78,7 +78,7 @@ public class SettingsWindowTests
     [Fact]
     public void UnreadableSettingsFileIsReportedAndDefaultsAreUsed()
     {
-        using var run = new GameRun(new string[0], settings: "{ not json");
+        using var run = Start(new string[0], settings: "{ not json");
         Assert.Contains("[Warning] Failed to read settings", run.Output);
         Assert.Contains("(Enabled=True, Threshold=30.0ms, HoldBounceProtection=True, ToggleKey=F8)", run.Output);
     }

@@ -133,7 +133,7 @@ namespace ADOFAIRenderer.Core
                     int* coefficients = ffmpeg.sws_getCoefficients(ffmpeg.SWS_CS_ITU709);
                     int_array4 table = default;
                     for (uint i = 0; i < 4; i++) table[i] = coefficients[i];
-                    ffmpeg.sws_setColorspaceDetails(_sws, ref table, 1, ref table, 0, 0, 1 << 16, 1 << 16);
+                    ffmpeg.sws_setColorspaceDetails(_sws, in table, 1, in table, 0, 0, 1 << 16, 1 << 16);
                 }
             }
 
