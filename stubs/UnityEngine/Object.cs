@@ -446,16 +446,14 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        internal bool HasMessage(string message) => FindMessage(GetType(), message) != null;
-
         /// <summary>Calls a message method such as Update; an exception is logged, as the engine does.</summary>
-        internal void SendMessageNow(string message)
+        internal void SendMessageNow(string message, params object[] args)
         {
-            var m = FindMessage(GetType(), message);
+            var m = FindMessage(GetType(), message, args.Length);
             if (m == null) return;
             try
             {
-                m.Invoke(this, null);
+                m.Invoke(this, args.Length == 0 ? null : args);
             }
             catch (TargetInvocationException e)
             {
@@ -463,14 +461,15 @@ namespace UnityEngine
             }
         }
 
-        private static MethodInfo FindMessage(Type type, string message)
+        private static MethodInfo FindMessage(Type type, string message, int parameterCount = 0)
         {
             lock (MessageCache)
             {
                 if (MessageCache.TryGetValue((type, message), out var cached)) return cached;
                 MethodInfo found = null;
                 for (var t = type; t != null && t != typeof(MonoBehaviour) && found == null; t = t.BaseType)
-                    found = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+                    found = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                        .FirstOrDefault(m => m.Name == message && m.GetParameters().Length == parameterCount);
                 return MessageCache[(type, message)] = found;
             }
         }

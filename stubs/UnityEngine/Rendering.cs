@@ -194,9 +194,13 @@ namespace UnityEngine
             Cameras.Add(this);
         }
 
+        /// <summary>Clears the target, then lets the camera's image effects (OnRenderImage) process it.</summary>
         public void Render()
         {
-            if (targetTexture != null && clearFlags == CameraClearFlags.SolidColor) targetTexture.Clear(backgroundColor);
+            if (targetTexture == null) return;
+            if (clearFlags == CameraClearFlags.SolidColor) targetTexture.Clear(backgroundColor);
+            foreach (var effect in GetComponents<MonoBehaviour>())
+                if (effect.isActiveAndEnabled) effect.SendMessageNow("OnRenderImage", targetTexture, targetTexture);
         }
 
         private static void RenderAll()

@@ -19,7 +19,9 @@ public class StartTests
     private static void CountPreUpdate() => _preUpdates++;
 
     [Fact]
-    public void WithoutFFmpegTheDialogNamesUserLibsAndRenderFramesWait()
+    public void WithoutFFmpegTheDialogNamesUserLibsAndRenderFramesWait() => Isolated.Run(WithoutFFmpegTheDialogNamesUserLibsAndRenderFramesWaitBody);
+
+    private static void WithoutFFmpegTheDialogNamesUserLibsAndRenderFramesWaitBody()
     {
         using var run = new GameRun(new string[0], Level);
         _preUpdates = 0;
@@ -33,7 +35,9 @@ public class StartTests
     }
 
     [Fact]
-    public void WithFFmpegNoDialogShowsAndRenderFramesRun()
+    public void WithFFmpegNoDialogShowsAndRenderFramesRun() => Isolated.Run(WithFFmpegNoDialogShowsAndRenderFramesRunBody);
+
+    private static void WithFFmpegNoDialogShowsAndRenderFramesRunBody()
     {
         using var run = new GameRun(new string[0], Level, ffmpeg: true);
         _preUpdates = 0;

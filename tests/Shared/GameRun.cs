@@ -20,7 +20,7 @@ internal sealed class GameRun : IDisposable
     public string Root { get; }
     public string Output => _output.ToString();
 
-    /// <param name="level">The level file's JSON; it is written as level.adofai in the game folder.</param>
+    /// <param name="level">The level file's JSON, written as level.adofai in the game folder; null opens no level.</param>
     /// <param name="files">Files to write into the game folder first, by path relative to it.</param>
     public GameRun(IEnumerable<string> input, string level, string root = null, IDictionary<string, string> files = null, bool ffmpeg = false)
     {
@@ -33,8 +33,8 @@ internal sealed class GameRun : IDisposable
             File.WriteAllText(full, content);
         }
         if (ffmpeg) LinkFFmpeg(Path.Combine(Root, "UserLibs"));
-        var levelPath = Path.Combine(Root, "level.adofai");
-        File.WriteAllText(levelPath, level);
+        var levelPath = level == null ? null : Path.Combine(Root, "level.adofai");
+        if (level != null) File.WriteAllText(levelPath, level);
         Console.SetOut(new StringWriter(_output));
         _session = Host.Program.Session.Start(Root, levelPath, input);
     }

@@ -125,7 +125,7 @@ namespace ADOFAIRenderer.Core
             if (_sws == null || _swsWidth != w || _swsHeight != h)
             {
                 ffmpeg.sws_freeContext(_sws);
-                _sws = ffmpeg.sws_getContext(w, h, AVPixelFormat.AV_PIX_FMT_RGBA, w, h, _targetFormat, ffmpeg.SWS_BILINEAR, null, null, null);
+                _sws = ffmpeg.sws_getContext(w, h, AVPixelFormat.AV_PIX_FMT_RGBA, w, h, _targetFormat, ffmpeg.SWS_BILINEAR | ffmpeg.SWS_ACCURATE_RND, null, null, null);
                 if (_sws == null) throw new InvalidOperationException($"Cannot convert RGBA to {_targetFormat} at {w}x{h}.");
                 (_swsWidth, _swsHeight) = (w, h);
                 if (_targetFormat != AVPixelFormat.AV_PIX_FMT_RGB24)

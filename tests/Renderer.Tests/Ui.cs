@@ -1,0 +1,34 @@
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using TMPro;
+using Tests;
+using UnityEngine;
+
+namespace Renderer.Tests;
+
+/// <summary>Reads what the game's UI and the renderer's files hold.</summary>
+internal static class Ui
+{
+    /// <summary>A straight level of four floors at 120 bpm that starts without a countdown.</summary>
+    public const string Level = "{ \"angleData\": [0,0,0,0], \"settings\": { \"bpm\": 120, \"countdownTicks\": 0 } }";
+
+    public static T Get<T>(string path) => GameObject.Find(path).GetComponent<T>();
+
+    public static string Text(string path) => Get<TMP_Text>(path).text;
+
+    public static bool Shown(string path) => GameObject.Find(path) != null;
+
+    /// <summary>The entries of a dropdown and the one shown.</summary>
+    public static (string[] Options, string Shown) Dropdown(string id)
+    {
+        var d = Get<TMP_Dropdown>(id);
+        return (d.options.Select(o => o.text).ToArray(), d.captionText.text);
+    }
+
+    public static string PresetsFolder(GameRun run) => Path.Combine(run.Root, "UserData", "ADOFAIRenderer", "Presets");
+
+    /// <summary>The Config object of a saved preset file.</summary>
+    public static JObject PresetConfig(GameRun run, string name) =>
+        (JObject)JObject.Parse(File.ReadAllText(Path.Combine(PresetsFolder(run), name + ".json")))["Config"];
+}
