@@ -101,8 +101,82 @@ internal sealed class DecodeStream : IDisposable
 		return 0;
 	}
 
-	// SKELETON: to be written.
-	public void Fill(long startOutFrame, int frames, float[] dest) => throw new NotImplementedException();
+	/// <summary>
+	/// Fills dest with the interleaved output frames [startOutFrame, startOutFrame + frames), with
+	/// zeros past the end of the stream. A start other than NextOutFrame repositions the stream
+	/// first.
+	/// </summary>
+	public unsafe void Fill(long startOutFrame, int frames, float[] dest)
+	{
+		if (startOutFrame != NextOutFrame)
+		{
+			Reposition(startOutFrame);
+		}
+		var written = 0;
+		if (_resampler == null)
+		{
+			while (written < frames)
+			{
+				var read = Reader.Read(_readBuffer, Math.Min(ReadBlockFrames, frames - written));
+				if (read <= 0)
+				{
+					break;
+				}
+				Array.Copy(_readBuffer, 0, dest, written * _channels, read * _channels);
+				written += read;
+			}
+		}
+		else
+		{
+			fixed (float* input = _readBuffer)
+			fixed (float* output = dest)
+			{
+				while (written < frames && !_ended)
+				{
+					written += Pull(input, output + (long)written * _channels, frames - written);
+				}
+			}
+		}
+		Array.Clear(dest, written * _channels, (frames - written) * _channels);
+		NextOutFrame = startOutFrame + frames;
+	}
+
+	/// <summary>
+	/// Moves the stream so that the next output frame is startOutFrame. With a resampler, the reader
+	/// restarts on a whole step pair far enough before the target to settle the filter, and the
+	/// output up to the target is decoded and dropped.
+	/// </summary>
+	private unsafe void Reposition(long startOutFrame)
+	{
+		if (_resampler == null)
+		{
+			Reader.Seek(startOutFrame);
+			return;
+		}
+		// The input position of the target is startOutFrame * _inputStep / _outputStep. The restart
+		// takes the step pair at or before that position less the preroll, or the start when that
+		// falls before it. For example 44100→48000 (steps 147 and 160, preroll 275) with target
+		// 100000 gives input 91875 - 275 = 91600, so pair 623 at input 91581 and output 99680, and
+		// 320 output frames are dropped.
+		var pair = Math.Max(0, (startOutFrame * _inputStep - _prerollInputFrames * _outputStep)
+			/ (_inputStep * _outputStep));
+		Reader.Seek(pair * _inputStep);
+		_resampler.Reset();
+		_flushing = false;
+		_ended = false;
+		RestartCount++;
+
+		var discard = startOutFrame - pair * _outputStep;
+		_discardBuffer ??= new float[ReadBlockFrames * _channels];
+		fixed (float* input = _readBuffer)
+		fixed (float* output = _discardBuffer)
+		{
+			while (discard > 0 && !_ended)
+			{
+				discard -= Pull(input, output, (int)Math.Min(discard, ReadBlockFrames));
+			}
+		}
+	}
 
 	public void Dispose()
 	{

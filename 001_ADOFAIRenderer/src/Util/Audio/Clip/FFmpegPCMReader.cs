@@ -40,8 +40,101 @@ internal sealed class FFmpegPCMReader : IPCMReader
 	public int SeekCount { get; private set; }
 	public bool IsForwardOnly => false;
 
-	// SKELETON: to be written.
-	public FFmpegPCMReader(string path) => throw new NotImplementedException();
+	/// <summary>
+	/// Opens the file's best audio stream with a decoder that converts to interleaved floats at the
+	/// stream's own rate and channel count, and counts its frames. An MP3 whose first frame is a
+	/// Xing/Info/VBRI header gets that frame back as leading silence. Throws when the file can't be
+	/// opened or decoded, after releasing what was opened.
+	/// </summary>
+	public unsafe FFmpegPCMReader(string path)
+	{
+		Path = path;
+		try
+		{
+			AVFormatContext* format = null;
+			var result = ffmpeg.avformat_open_input(&format, path, null, null);
+			if (result < 0)
+			{
+				throw new InvalidOperationException(
+					"Failed to open '" + path + "': " + ErrorString(result));
+			}
+			_format = format;
+			result = ffmpeg.avformat_find_stream_info(_format, null);
+			if (result < 0)
+			{
+				throw new InvalidOperationException(
+					"Failed to read the stream info of '" + path + "': " + ErrorString(result));
+			}
+
+			AVCodec* decoder = null;
+			_streamIndex = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_AUDIO, -1, -1, &decoder, 0);
+			if (_streamIndex < 0)
+			{
+				throw new InvalidOperationException(
+					"No audio stream in '" + path + "': " + ErrorString(_streamIndex));
+			}
+			var stream = _format->streams[_streamIndex];
+			_timeBase = stream->time_base;
+
+			_codec = ffmpeg.avcodec_alloc_context3(decoder);
+			if (_codec == null)
+			{
+				throw new InvalidOperationException("Failed to allocate the decoder of '" + path + "'.");
+			}
+			result = ffmpeg.avcodec_parameters_to_context(_codec, stream->codecpar);
+			if (result < 0)
+			{
+				throw new InvalidOperationException(
+					"Failed to set up the decoder of '" + path + "': " + ErrorString(result));
+			}
+			// With the packet time base the decoder moves a frame's timestamp past the samples it
+			// skips, such as an MP3's encoder delay.
+			_codec->pkt_timebase = _timeBase;
+			result = ffmpeg.avcodec_open2(_codec, decoder, null);
+			if (result < 0)
+			{
+				throw new InvalidOperationException(
+					"Failed to open the decoder of '" + path + "': " + ErrorString(result));
+			}
+			Channels = _codec->ch_layout.nb_channels;
+			SampleRate = _codec->sample_rate;
+
+			// Only the sample format changes: DecodeStream resamples to the output rate.
+			SwrContext* swr = null;
+			result = ffmpeg.swr_alloc_set_opts2(&swr,
+				&_codec->ch_layout, AVSampleFormat.AV_SAMPLE_FMT_FLT, SampleRate,
+				&_codec->ch_layout, _codec->sample_fmt, SampleRate, 0, null);
+			_swr = swr;
+			if (result >= 0) result = ffmpeg.swr_init(_swr);
+			if (result < 0)
+			{
+				throw new InvalidOperationException(
+					"Failed to set up the sample conversion of '" + path + "': " + ErrorString(result));
+			}
+
+			_packet = ffmpeg.av_packet_alloc();
+			_frame = ffmpeg.av_frame_alloc();
+			if (_packet == null || _frame == null)
+			{
+				throw new InvalidOperationException("Failed to allocate the decoding buffers of '" + path + "'.");
+			}
+			_pending = Array.Empty<float>();
+			_syncToTimestamp = true;
+
+			ScanPackets(out var firstPts, out var frames);
+			_ptsOrigin = firstPts;
+			if (frames <= 0) frames = EstimateTotalFrames(stream);
+
+			IsMP3 = System.Runtime.InteropServices.Marshal.PtrToStringAnsi((IntPtr)_format->iformat->name) == "mp3";
+			_leadFrames = IsMP3 ? MP3HeaderFrame.SilentFrames(path) : 0;
+			TotalFrames = frames + _leadFrames;
+		}
+		catch
+		{
+			Dispose();
+			throw;
+		}
+	}
 
 	// Reads every packet once to find the first audio PTS and the summed audio
 	// duration, then rewinds to the first packet.
