@@ -5,8 +5,7 @@ namespace ADOFAIRenderer.Util.Audio.Filter
     /// <summary>
     /// A compressor driven by the RMS level of all channels together, so every channel gets the
     /// same gain. An infinite Ratio makes it a limiter. With a look-ahead the output is delayed by
-    /// LookAheadTime, and the level also takes the peak of the delayed span, so with an instant
-    /// attack no output sample goes above the threshold.
+    /// LookAheadTime, so the gain reacts to a level before it reaches the output.
     /// </summary>
     internal class RMSCompressor : IAudioFilter
     {
@@ -39,14 +38,6 @@ namespace ADOFAIRenderer.Util.Audio.Filter
         private int _delayFrames;
         private int _delayIndex;
 
-        // Frame numbers and peaks of the delayed span, falling from the front: the front is the
-        // span's largest peak.
-        private long[] _peakFrames = Array.Empty<long>();
-        private double[] _peaks = Array.Empty<double>();
-        private int _peakHead;
-        private int _peakCount;
-        private long _frame;
-
         // Smoothed gain in dB.
         private double _gainDb;
 
@@ -58,9 +49,6 @@ namespace ADOFAIRenderer.Util.Audio.Filter
             _window = new double[Math.Max(1, (int)Math.Round(RmsWindowTime * sampleRate))];
             _delayFrames = (int)Math.Round(LookAheadTime * sampleRate);
             _delay = new double[_delayFrames * channels];
-            // The span holds the frame being output and the delayed ones after it.
-            _peakFrames = new long[_delayFrames + 1];
-            _peaks = new double[_delayFrames + 1];
             Reset();
         }
 
@@ -73,20 +61,14 @@ namespace ADOFAIRenderer.Util.Audio.Filter
             {
                 var samples = buffer.Slice(frame * _channels, _channels);
                 double squares = 0;
-                double peak = 0;
                 foreach (double sample in samples)
-                {
                     squares += sample * sample;
-                    peak = Math.Max(peak, Math.Abs(sample));
-                }
 
                 _windowSum += squares / _channels - _window[_windowIndex];
                 _window[_windowIndex] = squares / _channels;
                 _windowIndex = (_windowIndex + 1) % _window.Length;
                 // Rounding can leave the running sum slightly below zero after loud input.
                 double level = Math.Sqrt(Math.Max(0, _windowSum / _window.Length));
-                if (_delayFrames > 0) level = Math.Max(level, SpanPeak(peak));
-                _frame++;
 
                 double target = GainDb(20 * Math.Log10(level));
                 double coefficient = target < _gainDb ? _attackCoefficient : _releaseCoefficient;
@@ -117,9 +99,6 @@ namespace ADOFAIRenderer.Util.Audio.Filter
             _windowSum = 0;
             Array.Clear(_delay);
             _delayIndex = 0;
-            _peakHead = 0;
-            _peakCount = 0;
-            _frame = 0;
             _gainDb = 0;
         }
 
@@ -140,29 +119,6 @@ namespace ADOFAIRenderer.Util.Audio.Filter
                 return slope * into * into / (2 * KneeDb);
             }
             return slope * over;
-        }
-
-        /// <summary>
-        /// Adds this frame's peak to the span and returns the span's largest peak. The span is the
-        /// newest frame and the _delayFrames before it, the oldest of which is output now.
-        /// </summary>
-        private double SpanPeak(double peak)
-        {
-            int capacity = _peaks.Length;
-            // The frame that has just left the span drops out first, which leaves room for this
-            // one.
-            if (_peakCount > 0 && _peakFrames[_peakHead] < _frame - _delayFrames)
-            {
-                _peakHead = (_peakHead + 1) % capacity;
-                _peakCount--;
-            }
-            // A smaller or equal peak before a new one can never be the largest again.
-            while (_peakCount > 0 && _peaks[(_peakHead + _peakCount - 1) % capacity] <= peak)
-                _peakCount--;
-            _peakFrames[(_peakHead + _peakCount) % capacity] = _frame;
-            _peaks[(_peakHead + _peakCount) % capacity] = peak;
-            _peakCount++;
-            return _peaks[_peakHead];
         }
 
         /// <summary>
