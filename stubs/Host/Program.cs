@@ -9,7 +9,7 @@
 //   key <KeyCode> down|up          engine key state
 //   async <KeyCode> down|up <ms>   a SkyHook event with its time
 //   click <name>                   click the UI object with that GameObject name or element id
-//   set <name> <value>             set that control's value as a user would
+//   set <name> <value>             set that control's value as a user would (no value: empty text)
 //   quit                           Application.Quit
 using System;
 using System.Collections.Generic;
@@ -186,7 +186,8 @@ public static class Program
                     Click(Find(p[1]));
                     break;
                 case "set":
-                    Set(Find(p[1]), e.Split(' ', 3)[2]);
+                    var setParts = e.Split(' ', 3);
+                    Set(Find(p[1]), setParts.Length > 2 ? setParts[2] : "");
                     break;
                 case "quit":
                     Application.Quit();

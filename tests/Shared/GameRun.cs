@@ -24,8 +24,7 @@ internal sealed class GameRun : IDisposable
     /// <param name="files">Files to write into the game folder first, by path relative to it.</param>
     public GameRun(IEnumerable<string> input, string level, string root = null, IDictionary<string, string> files = null, bool ffmpeg = false)
     {
-        Root = root ?? Path.Combine(Path.GetTempPath(), "mod-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Root);
+        Root = root ?? NewRoot();
         foreach (var (path, content) in files ?? new Dictionary<string, string>())
         {
             var full = Path.Combine(Root, path);
@@ -37,6 +36,14 @@ internal sealed class GameRun : IDisposable
         if (level != null) File.WriteAllText(levelPath, level);
         Console.SetOut(new StringWriter(_output));
         _session = Host.Program.Session.Start(Root, levelPath, input);
+    }
+
+    /// <summary>A new, empty game folder.</summary>
+    public static string NewRoot()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "mod-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(root);
+        return root;
     }
 
     /// <summary>
@@ -54,7 +61,8 @@ internal sealed class GameRun : IDisposable
         }
         Directory.CreateDirectory(userLibs);
         foreach (var lib in Directory.GetFiles(source, "lib*.so*"))
-            File.CreateSymbolicLink(Path.Combine(userLibs, Path.GetFileName(lib)), Path.GetFullPath(lib));
+            if (!File.Exists(Path.Combine(userLibs, Path.GetFileName(lib))))
+                File.CreateSymbolicLink(Path.Combine(userLibs, Path.GetFileName(lib)), Path.GetFullPath(lib));
     }
 
     public void Frames(int count)
@@ -72,9 +80,11 @@ internal sealed class GameRun : IDisposable
 
     public int Count(string text) => Output.Split('\n').Count(line => line.Contains(text));
 
+    /// <summary>Stops the game and passes what it printed on to the console.</summary>
     public void Dispose()
     {
         _session.Stop();
         Console.SetOut(_console);
+        _console.Write(Output);
     }
 }
