@@ -13,10 +13,10 @@ namespace ADOFAIRenderer.Util.FFmpeg;
 internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
 {
     /// <summary>
-    /// Static, so every instance shares it; freeing the audio codec context below is serialized
-    /// through it.
+    /// Static, so every instance shares it; FFmpegNativeEncoder and FFmpegAudioTrack open and free
+    /// their codec contexts under it too.
     /// </summary>
-    private static readonly object CodecOpenLock = new();
+    internal static readonly object CodecOpenLock = new();
 
     /// <summary>
     /// Initial settings structure containing video dimensions, pixel format, and optional audio parameters.
@@ -93,16 +93,10 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
     private volatile bool _isInitialized = false;
     private volatile bool _disposed = false;
 
-    // Audio container and codec contexts
+    // Audio container and the track encoding into it
     private AVFormatContext*  _pAudioFormatContext = null;
-    private AVCodecContext*   _pAudioCodecContext  = null;
-    private AVStream*         _pAudioStream        = null;
-    private AVPacket*         _pAudioPacket        = null;
-    private SwrContext*       _pSwrContext         = null;
-    private AVAudioFifo*      _pAudioFifo          = null;
-    private AVFrame*          _pAudioFrame         = null;
+    private FFmpegAudioTrack? _audioTrack          = null;
 
-    private long _audioSampleIndex  = 0;
     private bool _audioEnabled      = false;
     private int  _audioInputBytesPerSample = 0;
     private readonly object _audioLock = new object();
@@ -472,135 +466,22 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
     }
     
     /// <summary>
-    /// Sends the active FFmpeg audio frame to the encoder and writes all resulting packets to disk,
-    /// always releasing each packet buffer via <c>av_packet_unref</c> before looping again.
-    /// <c>AVERROR(EAGAIN)</c> (encoder needs more input) and <c>AVERROR_EOF</c> are treated as
-    /// normal flow-control conditions and do not cause an exception.
-    /// </summary>
-    /// <param name="pFrame">Audio frame to encode and write; callers may reuse the same frame for repeated sends.</param>
-    /// <exception cref="Exception">Thrown when <c>avcodec_send_frame</c>, <c>avcodec_receive_packet</c>,
-    /// or <c>av_interleaved_write_frame</c> reports a real codec/muxer error.</exception>
-    private void SendAudioFrameAndWritePackets(AVFrame* pFrame)
-    {
-        // Push the frame to the encoder
-        int ret = ffmpeg.avcodec_send_frame(_pAudioCodecContext, pFrame);
-        // Any send failure throws here, including EAGAIN; only the receive loop below treats
-        // EAGAIN as normal.
-        if (ret < 0)
-        {
-            throw new Exception($"Error occurred while sending frame to audio encoder: {GetFFmpegErrorString(ret)} (Code: {ret})");
-        }
-
-        try {
-            // Read all compressed packets produced by this frame
-            while (true)
-            {
-                ret = ffmpeg.avcodec_receive_packet(_pAudioCodecContext, _pAudioPacket);
-                // Every packet this frame produced has been written; the finally block still
-                // unrefs the packet.
-                if (ret == ffmpeg.AVERROR(ffmpeg.EAGAIN))
-                {
-                    // Encoder needs the next frame — this is normal, not an error
-                    break;
-                }
-                else if (ret == ffmpeg.AVERROR_EOF)
-                {
-                    // End of stream reached
-                    return;
-                }
-                else if (ret < 0)
-                {
-                    throw new Exception($"Error occurred while receiving packet from audio encoder: {GetFFmpegErrorString(ret)} (Code: {ret})");
-                }
-
-                // Rescale packet timestamps to the output stream's time base
-                ffmpeg.av_packet_rescale_ts(_pAudioPacket, _pAudioCodecContext->time_base, _pAudioStream->time_base);
-                // Packets must carry the stream's index for the muxer to place them in the
-                // container.
-                _pAudioPacket->stream_index = _pAudioStream->index;
-
-                // Write the compressed packet to the muxer (consumes ref)
-                ret = ffmpeg.av_interleaved_write_frame(_pAudioFormatContext, _pAudioPacket);
-                if (ret < 0)
-                {
-                    throw new Exception($"Error occurred while writing audio packet to file: {GetFFmpegErrorString(ret)} (Code: {ret})");
-                }
-
-                // Leaves the packet blank before the next receive.
-                ffmpeg.av_packet_unref(_pAudioPacket);
-            }
-        } finally {
-            // Runs on every exit, including throws, so the shared packet never holds a buffer
-            // between calls.
-            ffmpeg.av_packet_unref(_pAudioPacket);
-        }
-    }
-
-    /// <summary>
     /// Releases all allocated audio resources (codec, format mux, and software resamplers).
     /// </summary>
     private void DisposeAudioResources()
     {
-        if (_pSwrContext != null)
+        if (_audioTrack != null)
         {
-            // swr_free takes a pointer-to-pointer, so a local is passed and the field is cleared
-            // separately.
-            SwrContext* swr = _pSwrContext;
-            ffmpeg.swr_free(&swr);
-            _pSwrContext = null;
-        }
-
-        if (_pAudioFifo != null)
-        {
-            ffmpeg.av_audio_fifo_free(_pAudioFifo);
-            _pAudioFifo = null;
-        }
-
-        if (_pAudioFrame != null)
-        {
-            AVFrame* frame = _pAudioFrame;
-            ffmpeg.av_frame_free(&frame);
-            _pAudioFrame = null;
-        }
-
-        if (_pAudioPacket != null)
-        {
-            AVPacket* packet = _pAudioPacket;
-            ffmpeg.av_packet_free(&packet);
-            _pAudioPacket = null;
-        }
-
-        if (_pAudioCodecContext != null)
-        {
-            AVCodecContext* codecCtx = _pAudioCodecContext;
-            // Frees under the same static lock shared with the other instances.
-            lock (CodecOpenLock)
-            {
-                ffmpeg.avcodec_free_context(&codecCtx);
-            }
-            _pAudioCodecContext = null;
+            _audioTrack.Dispose();
+            _audioTrack = null;
         }
 
         if (_pAudioFormatContext != null)
         {
-            // With AVFMT_NOFILE the muxer has no file handle to close.
-            if ((_pAudioFormatContext->oformat->flags & ffmpeg.AVFMT_NOFILE) == 0)
-            {
-                AVIOContext* pAudioIOContext = _pAudioFormatContext->pb;
-                if (pAudioIOContext != null)
-                {
-                    ffmpeg.avio_closep(&pAudioIOContext);
-                    _pAudioFormatContext->pb = null;
-                }
-            }
-
-            // Freeing the context also frees its streams, so the stream pointer is cleared below
-            // rather than freed.
-            ffmpeg.avformat_free_context(_pAudioFormatContext);
+            FFmpegOutput.Free(_pAudioFormatContext);
             _pAudioFormatContext = null;
         }
 
-        _pAudioStream = null;
         // Later WriteAudioSamples and End calls then skip audio entirely.
         _audioEnabled = false;
     }
@@ -608,7 +489,7 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
     /// <summary>
     /// Returns a human-readable string describing the given FFmpeg error code.
     /// </summary>
-    private static string GetFFmpegErrorString(int errnum)
+    internal static string GetFFmpegErrorString(int errnum)
     {
         // av_strerror truncates longer messages to fit these 1024 bytes.
         byte* buf = stackalloc byte[1024];
