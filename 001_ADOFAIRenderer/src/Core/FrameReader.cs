@@ -125,6 +125,8 @@ namespace ADOFAIRenderer.Core
             if (_sws == null || _swsWidth != w || _swsHeight != h)
             {
                 ffmpeg.sws_freeContext(_sws);
+                // Accurate rounding: without it this FFmpeg build's converter writes wrong chroma
+                // for planar 4:2:0 output.
                 _sws = ffmpeg.sws_getContext(w, h, AVPixelFormat.AV_PIX_FMT_RGBA, w, h, _targetFormat, ffmpeg.SWS_BILINEAR | ffmpeg.SWS_ACCURATE_RND, null, null, null);
                 if (_sws == null) throw new InvalidOperationException($"Cannot convert RGBA to {_targetFormat} at {w}x{h}.");
                 (_swsWidth, _swsHeight) = (w, h);

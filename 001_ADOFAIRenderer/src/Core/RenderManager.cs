@@ -633,6 +633,8 @@ namespace ADOFAIRenderer.Core
             // negative leaves the live audio source nothing to play.
             scrConductor.instance.song.clip = null;
             scrConductor.instance.song.time = -1000f;
+            // From here every frame is captured, with the clocks and sounds of the render.
+            Instance.stage = RenderStage.Capture;
         }
         private void StartFFmpegThread()
         {

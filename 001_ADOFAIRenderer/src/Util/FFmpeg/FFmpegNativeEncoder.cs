@@ -525,8 +525,10 @@ internal sealed unsafe class FFmpegNativeEncoder : IRenderEncoder
         if (_pSwsContext == null || _swsSourceFormat != sourceFormat)
         {
             ffmpeg.sws_freeContext(_pSwsContext);
+            // Accurate rounding: without it this FFmpeg build's converter writes wrong chroma for
+            // planar 4:2:0 output.
             _pSwsContext = ffmpeg.sws_getContext(width, height, sourceFormat, width, height, _pCodecContext->pix_fmt,
-                                                 ffmpeg.SWS_BILINEAR, null, null, null);
+                                                 ffmpeg.SWS_BILINEAR | ffmpeg.SWS_ACCURATE_RND, null, null, null);
             if (_pSwsContext == null)
             {
                 throw new Exception($"Cannot convert {sourceFormat} to {_pCodecContext->pix_fmt} at {width}x{height}.");
