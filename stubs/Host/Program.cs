@@ -125,6 +125,9 @@ public static class Program
             return !Engine.QuitRequested;
         }
 
+        /// <summary>Applies one input event now, as a line of the input file would.</summary>
+        public void Input(string e) => Apply(e);
+
         /// <summary>Quits the game: the melons get OnApplicationQuit.</summary>
         public void Stop()
         {

@@ -1,10 +1,15 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using ADOFAIRenderer.API;
 using ADOFAIRenderer.Core;
+using ADOFAIRenderer.Data;
 using FFmpeg.AutoGen;
 using Tests;
+using UnityEngine;
 using Xunit;
+using static Renderer.Tests.Ui;
 
 namespace Renderer.Tests;
 
@@ -46,5 +51,155 @@ public class RenderTests
         Assert.InRange(video.Packets, 89, 92);
         Assert.Equal("aac", audio.Codec);
         Assert.InRange(audio.Seconds, video.Packets / 30.0 - 0.05, video.Packets / 30.0 + 0.05);
+    }
+
+    /// <summary>A 320x180 render at 60 fps into 30 fps video with a 1 s delay after the end.</summary>
+    private static RenderConfig Config(Codec codec = Codec.H264, RateControlMode mode = RateControlMode.CBR, string extension = "mkv")
+    {
+        var c = new RenderConfig { RenderWidth = 320, RenderHeight = 180, RenderFPS = 60, VideoFPS = 30, DelayAfterEnd = 1 };
+        (c.VideoConfig.Codec, c.VideoConfig.RateControlMode, c.VideoConfig.Bitrate, c.VideoConfig.MaxBitrate) = (codec, mode, 1000, 2000);
+        c.AdvancedConfig.FileExtension = extension;
+        return c;
+    }
+
+    /// <summary>Starts a session from the editor and runs frames until it has ended; its result.</summary>
+    private static RenderResult Render(GameRun run, RenderSession session, RenderConfig config)
+    {
+        RenderResult result = null;
+        session.OnComplete = r => result = r;
+        Assert.True(session.Start(config, Path.Combine(run.Root, "level.adofai")));
+        Assert.True(run.FramesUntil(() => result != null, 200000));
+        return result;
+    }
+
+    /// <summary>Renders and waits for the editor to be back.</summary>
+    private static RenderResult RenderAndReturn(GameRun run, RenderSession session, RenderConfig config)
+    {
+        var result = Render(run, session, config);
+        Assert.True(run.FramesUntil(() => !ADOBase.loader.isLoading && scnEditor.instance, 100));
+        return result;
+    }
+
+    [Fact]
+    public void OtherCodecsAndContainersGiveFilesWithThoseCodecsAndTheRateControlAskedFor() => Isolated.Run(OtherCodecsAndContainersBody);
+
+    private static void OtherCodecsAndContainersBody()
+    {
+        var root = GameRun.NewRoot();
+        using var run = new GameRun(new string[0], SongLevel(root), root, ffmpeg: true);
+        run.Frames(3);
+        foreach (var (codec, mode, extension, video, audio) in new[]
+                 {
+                     (Codec.H265, RateControlMode.VBR, "mkv", "hevc", "aac"),
+                     (Codec.VP9, RateControlMode.CQP, "webm", "vp9", "opus"),
+                     (Codec.AV1, RateControlMode.VBR, "mkv", "av1", "opus"),
+                 })
+        {
+            var result = RenderAndReturn(run, new RenderSession { OutputPath = Path.Combine(root, "out." + extension) }, Config(codec, mode, extension));
+            Assert.True(result.Success, result.ErrorMessage);
+            var streams = Media.Probe(result.OutputPath);
+            Assert.Equal(video, streams.Single(s => s.Type == AVMediaType.AVMEDIA_TYPE_VIDEO).Codec);
+            Assert.Equal(audio, streams.Single(s => s.Type == AVMediaType.AVMEDIA_TYPE_AUDIO).Codec);
+            Assert.Contains($"Video encoder started: 320x180 @ 30 fps, {mode}", run.Output);
+        }
+        var software = Config();
+        software.VideoConfig.ForceSoftwareEncoder = true;
+        RenderAndReturn(run, new RenderSession { OutputPath = Path.Combine(root, "software.mkv") }, software);
+        Assert.Contains("Video encoder: libx264 (AV_PIX_FMT_NV12)\n", run.Output.Replace("\r", ""));
+    }
+
+    [Fact]
+    public void ACodecTheEncoderCannotServeFailsWithTheEncoderErrorDialogAndLeavesNoFile() => Isolated.Run(ACodecTheEncoderCannotServeBody);
+
+    private static void ACodecTheEncoderCannotServeBody()
+    {
+        var root = GameRun.NewRoot();
+        using var run = new GameRun(Window("6 set dd_video_codec VVC", "7 click btn_go_render"), SongLevel(root), root, ffmpeg: true);
+        Assert.True(run.FramesUntil(() => Shown("RendererMod_WarningDialog"), 200000));
+        Assert.Equal("Encoder Error", Text("RendererMod_WarningDialog/TopBar/Title"));
+        Assert.StartsWith("Failed to initialize video encoder.\nError: No encoder available for VVC", Text("RendererMod_WarningDialog/Content/Text"));
+        var renders = Path.Combine(root, "Renders");
+        Assert.Empty(Directory.GetFileSystemEntries(renders));
+        run.Input("click btn_dialog_0");
+        Assert.True(run.FramesUntil(() => !ADOBase.loader.isLoading && scnEditor.instance, 10));
+
+        var result = Render(run, new RenderSession(), Config(extension: "webm"));
+        Assert.False(result.Success);
+        Assert.Contains("The webm container cannot hold h264", Text("RendererMod_WarningDialog/Content/Text"));
+        Assert.Empty(Directory.GetFileSystemEntries(renders));
+    }
+
+    /// <summary>A level of 200 floors lasts 100 s, far longer than the 3 s Escape is held.</summary>
+    [Fact]
+    public void HoldingEscapeForThreeSecondsCancelsAndDeletesThePartialFile() => Isolated.Run(HoldingEscapeCancelsBody);
+
+    private static void HoldingEscapeCancelsBody()
+    {
+        var level = "{ \"angleData\": [" + string.Join(",", Enumerable.Repeat("0", 200)) + "], \"settings\": { \"bpm\": 120, \"countdownTicks\": 0 } }";
+        using var run = new GameRun(new string[0], level, ffmpeg: true);
+        run.Frames(3);
+        RenderResult result = null;
+        var session = new RenderSession { OnComplete = r => result = r, OutputPath = Path.Combine(run.Root, "cancelled.mkv") };
+        Assert.True(session.Start(Config(), Path.Combine(run.Root, "level.adofai")));
+        Assert.True(run.FramesUntil(() => RenderManager.IsCapturingActive, 200000));
+        Assert.True(File.Exists(session.OutputPath));
+        Engine.SetKey(KeyCode.Escape, true);
+        Assert.True(run.FramesUntil(() => result != null, 2000000));
+        Assert.False(result.Success);
+        Assert.Equal("Rendering was cancelled by user.", result.ErrorMessage);
+        Assert.False(File.Exists(session.OutputPath));
+        Assert.True(run.FramesUntil(() => scnEditor.instance, 10));
+    }
+
+    [Fact]
+    public void TheDebugOverlayShowsTheQueueFrameAndSentCounts() => Isolated.Run(TheDebugOverlayShowsTheCountsBody);
+
+    private static void TheDebugOverlayShowsTheCountsBody()
+    {
+        using var run = new GameRun(new string[0], SongLevel(GameRun.NewRoot()), ffmpeg: true);
+        run.Frames(3);
+        Assert.True(new RenderSession { OutputPath = Path.Combine(run.Root, "overlay.mkv") }.Start(Config(), Path.Combine(run.Root, "level.adofai")));
+        Assert.True(run.FramesUntil(() => RenderManager.IsCapturingActive && RenderManager.Instance.framesSent >= 10, 200000));
+        run.Frames(1);
+        var text = Text("DebugMonitorCanvas/BackgroundPanel/MonitorText");
+        Assert.Matches(@"• Queue: <b>\d+</b> / 64 frames", text);
+        Assert.Contains($"• Rendered Frames: <b>{RenderManager.Instance.frameCount}</b>", text);
+        Assert.Matches(@"• Frames Sent: <b>\d\d+</b>", text);
+    }
+
+    /// <summary>
+    /// A session with its own output path, end condition and frame hook, and a global hook that
+    /// runs in every session until it is removed.
+    /// </summary>
+    [Fact]
+    public void TheApiRunsASessionWithItsOwnOptionsAndGlobalHooks() => Isolated.Run(TheApiRunsASessionBody);
+
+    private static void TheApiRunsASessionBody()
+    {
+        using var run = new GameRun(new string[0], SongLevel(GameRun.NewRoot()), ffmpeg: true);
+        run.Frames(3);
+        var red = new Texture2D(320, 180);
+        var pixels = new byte[320 * 180 * 4];
+        for (int i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 3]) = (255, 255);
+        red.LoadRawTextureData(pixels);
+        var globalFrames = new List<long>();
+        Action<FrameHookContext> global = ctx => globalFrames.Add(ctx.FrameIndex);
+        RenderSession.AddGlobalFrameHook(global);
+
+        var session = new RenderSession { OutputPath = Path.Combine(run.Root, "api", "first.mkv"), EndCondition = () => RenderManager.Instance.frameCount >= 30 };
+        session.FrameHooks.Add(ctx => ctx.Blit(red));
+        var result = RenderAndReturn(run, session, Config());
+        Assert.True(result.Success);
+        Assert.Equal((session.OutputPath, 45L), (result.OutputPath, result.FrameCount));
+        var frames = Media.DecodeVideo(result.OutputPath, out _, out _);
+        Assert.Equal(45, frames.Count);
+        Assert.All(frames, f => Assert.InRange(f[0], 230, 255));
+        Assert.Equal(Enumerable.Range(0, 45).Select(i => (long)i), globalFrames);
+
+        var second = RenderAndReturn(run, new RenderSession { OutputPath = Path.Combine(run.Root, "api", "second.mkv"), EndCondition = () => RenderManager.Instance.frameCount >= 10 }, Config());
+        Assert.Equal(45 + second.FrameCount, globalFrames.Count);
+        Assert.True(RenderSession.RemoveGlobalFrameHook(global));
+        RenderAndReturn(run, new RenderSession { OutputPath = Path.Combine(run.Root, "api", "third.mkv"), EndCondition = () => RenderManager.Instance.frameCount >= 10 }, Config());
+        Assert.Equal(45 + second.FrameCount, globalFrames.Count);
     }
 }

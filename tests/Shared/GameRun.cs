@@ -65,6 +65,9 @@ internal sealed class GameRun : IDisposable
                 File.CreateSymbolicLink(Path.Combine(userLibs, Path.GetFileName(lib)), Path.GetFullPath(lib));
     }
 
+    /// <summary>Applies an input event (a line of the input file without its frame) now.</summary>
+    public void Input(string e) => _session.Input(e);
+
     public void Frames(int count)
     {
         for (int i = 0; i < count; i++) _session.Step();

@@ -71,8 +71,8 @@ namespace ADOFAIRenderer.UI
 		void Update()
 		{
 			// Removes itself once rendering stops, so the countdown only exists while a render
-			// runs.
-			if (!RenderManager.IsActive)
+			// runs, from the loaded game scene's countdown on.
+			if (!RenderManager.Instance || RenderManager.Instance.stage < RenderStage.OnScene)
 			{
 				Destroy(gameObject);
 				return;
