@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using FFmpeg.AutoGen;
 
@@ -82,16 +83,25 @@ internal static unsafe class Media
         return frames;
     }
 
-    /// <summary>The decoded samples of a file's first audio stream, interleaved floats.</summary>
+    /// <summary>
+    /// The decoded samples of a file's first audio stream, interleaved floats, from time 0 on: the
+    /// encoder's priming samples before it, which a player drops, are dropped.
+    /// </summary>
     public static float[] DecodeAudio(string path, out int rate, out int channels)
     {
         var samples = new List<float>();
         int r = 0, ch = 0;
-        Decode(path, AVMediaType.AVMEDIA_TYPE_AUDIO, cc => (r, ch) = (((AVCodecContext*)cc)->sample_rate, ((AVCodecContext*)cc)->ch_layout.nb_channels), f =>
+        double timeBase = 0;
+        Decode(path, AVMediaType.AVMEDIA_TYPE_AUDIO, c =>
+        {
+            var cc = (AVCodecContext*)c;
+            (r, ch, timeBase) = (cc->sample_rate, cc->ch_layout.nb_channels, ffmpeg.av_q2d(cc->pkt_timebase));
+        }, f =>
         {
             var frame = (AVFrame*)f;
             bool planar = ffmpeg.av_sample_fmt_is_planar((AVSampleFormat)frame->format) != 0;
-            for (int i = 0; i < frame->nb_samples; i++)
+            double start = frame->best_effort_timestamp * timeBase;
+            for (int i = Math.Max(0, (int)Math.Round(-start * r)); i < frame->nb_samples; i++)
                 for (int c = 0; c < ch; c++)
                     samples.Add(planar ? ((float*)frame->extended_data[c])[i] : ((float*)frame->extended_data[0])[i * ch + c]);
         });
@@ -115,6 +125,7 @@ internal static unsafe class Media
             Check(index);
             cc = ffmpeg.avcodec_alloc_context3(codec);
             ffmpeg.avcodec_parameters_to_context(cc, fc->streams[index]->codecpar);
+            cc->pkt_timebase = fc->streams[index]->time_base;
             Check(ffmpeg.avcodec_open2(cc, codec, null));
             opened((IntPtr)cc);
             bool more = true;
@@ -138,6 +149,47 @@ internal static unsafe class Media
             ffmpeg.avcodec_free_context(&cc);
             ffmpeg.avformat_close_input(&fc);
         }
+    }
+
+    /// <summary>
+    /// The start times (s) of the bursts of a frequency in interleaved samples: the 2 ms windows
+    /// where its level (Goertzel, channels mixed) rises past half the loudest window's.
+    /// </summary>
+    public static List<double> Onsets(float[] samples, int rate, int channels, double hz)
+    {
+        int window = rate / 500, count = samples.Length / channels / window;
+        var levels = new double[count];
+        double coefficient = 2 * Math.Cos(2 * Math.PI * hz / rate);
+        for (int w = 0; w < count; w++)
+        {
+            double s1 = 0, s2 = 0;
+            for (int i = 0; i < window; i++)
+            {
+                double x = 0;
+                for (int c = 0; c < channels; c++) x += samples[((w * window) + i) * channels + c];
+                (s1, s2) = (x / channels + coefficient * s1 - s2, s1);
+            }
+            levels[w] = Math.Sqrt(Math.Max(0, s1 * s1 + s2 * s2 - coefficient * s1 * s2));
+        }
+        double half = levels.Max() / 2;
+        var onsets = new List<double>();
+        for (int w = 0; w < count; w++)
+            if (levels[w] > half && (w == 0 || levels[w - 1] <= half)) onsets.Add((double)w * window / rate);
+        return onsets;
+    }
+
+    /// <summary>The frequency of a tone from its rising zero crossings, on channel 0.</summary>
+    public static double Frequency(float[] samples, int channels, int rate)
+    {
+        int first = -1, last = -1, crossings = 0;
+        for (int i = channels; i < samples.Length; i += channels)
+            if (samples[i - channels] < 0 && samples[i] >= 0)
+            {
+                if (first < 0) first = i / channels;
+                last = i / channels;
+                crossings++;
+            }
+        return (crossings - 1) * (double)rate / (last - first);
     }
 
     private static void Check(int result)

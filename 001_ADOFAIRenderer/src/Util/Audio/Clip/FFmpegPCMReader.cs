@@ -49,23 +49,26 @@ internal sealed class FFmpegPCMReader : IPCMReader
 	public unsafe FFmpegPCMReader(string path)
 	{
 		Path = path;
-		try
+		void OpenInput()
 		{
 			AVFormatContext* format = null;
-			var result = ffmpeg.avformat_open_input(&format, path, null, null);
-			if (result < 0)
+			var opened = ffmpeg.avformat_open_input(&format, path, null, null);
+			if (opened < 0)
 			{
 				throw new InvalidOperationException(
-					"Failed to open '" + path + "': " + ErrorString(result));
+					"Failed to open '" + path + "': " + ErrorString(opened));
 			}
 			_format = format;
-			result = ffmpeg.avformat_find_stream_info(_format, null);
-			if (result < 0)
+			opened = ffmpeg.avformat_find_stream_info(_format, null);
+			if (opened < 0)
 			{
 				throw new InvalidOperationException(
-					"Failed to read the stream info of '" + path + "': " + ErrorString(result));
+					"Failed to read the stream info of '" + path + "': " + ErrorString(opened));
 			}
-
+		}
+		try
+		{
+			OpenInput();
 			AVCodec* decoder = null;
 			_streamIndex = ffmpeg.av_find_best_stream(_format, AVMediaType.AVMEDIA_TYPE_AUDIO, -1, -1, &decoder, 0);
 			if (_streamIndex < 0)
@@ -81,15 +84,12 @@ internal sealed class FFmpegPCMReader : IPCMReader
 			{
 				throw new InvalidOperationException("Failed to allocate the decoder of '" + path + "'.");
 			}
-			result = ffmpeg.avcodec_parameters_to_context(_codec, stream->codecpar);
+			var result = ffmpeg.avcodec_parameters_to_context(_codec, stream->codecpar);
 			if (result < 0)
 			{
 				throw new InvalidOperationException(
 					"Failed to set up the decoder of '" + path + "': " + ErrorString(result));
 			}
-			// With the packet time base the decoder moves a frame's timestamp past the samples it
-			// skips, such as an MP3's encoder delay.
-			_codec->pkt_timebase = _timeBase;
 			result = ffmpeg.avcodec_open2(_codec, decoder, null);
 			if (result < 0)
 			{
@@ -123,6 +123,13 @@ internal sealed class FFmpegPCMReader : IPCMReader
 
 			ScanPackets(out var firstPts, out var frames);
 			_ptsOrigin = firstPts;
+			// The scan's rewind leaves the demuxer's packet timing out of step (Ogg Vorbis then
+			// places its first frames a block late), so reading starts from a fresh open.
+			var scanned = _format;
+			ffmpeg.avformat_close_input(&scanned);
+			_format = null;
+			OpenInput();
+			stream = _format->streams[_streamIndex];
 			if (frames <= 0) frames = EstimateTotalFrames(stream);
 
 			IsMP3 = System.Runtime.InteropServices.Marshal.PtrToStringAnsi((IntPtr)_format->iformat->name) == "mp3";
