@@ -62,7 +62,7 @@ internal static unsafe class Media
         }
     }
 
-    /// <summary>The decoded frames of a file's first video stream (or image), as RGBA rows top-down.</summary>
+    /// <summary>The decoded frames of a file's first video stream, as RGBA rows top-down.</summary>
     public static List<byte[]> DecodeVideo(string path, out int width, out int height)
     {
         var frames = new List<byte[]>();
@@ -81,6 +81,38 @@ internal static unsafe class Media
         ffmpeg.sws_freeContext(sws);
         (width, height) = (w, h);
         return frames;
+    }
+
+    /// <summary>A PNG file's picture as RGBA rows top-down, through the PNG decoder (FFmpeg here reads no image files).</summary>
+    public static byte[] DecodePng(string path, out int width, out int height)
+    {
+        var bytes = File.ReadAllBytes(path);
+        var codec = ffmpeg.avcodec_find_decoder(AVCodecID.AV_CODEC_ID_PNG);
+        var cc = ffmpeg.avcodec_alloc_context3(codec);
+        var pkt = ffmpeg.av_packet_alloc();
+        var frame = ffmpeg.av_frame_alloc();
+        try
+        {
+            Check(ffmpeg.avcodec_open2(cc, codec, null));
+            Check(ffmpeg.av_new_packet(pkt, bytes.Length));
+            Marshal.Copy(bytes, 0, (IntPtr)pkt->data, bytes.Length);
+            Check(ffmpeg.avcodec_send_packet(cc, pkt));
+            Check(ffmpeg.avcodec_receive_frame(cc, frame));
+            (width, height) = (frame->width, frame->height);
+            var sws = ffmpeg.sws_getContext(width, height, (AVPixelFormat)frame->format, width, height, AVPixelFormat.AV_PIX_FMT_RGBA,
+                ffmpeg.SWS_POINT, null, null, null);
+            var rgba = new byte[width * height * 4];
+            fixed (byte* dst = rgba)
+                ffmpeg.sws_scale(sws, frame->data, frame->linesize, 0, height, new[] { dst }, new[] { width * 4 });
+            ffmpeg.sws_freeContext(sws);
+            return rgba;
+        }
+        finally
+        {
+            ffmpeg.av_frame_free(&frame);
+            ffmpeg.av_packet_free(&pkt);
+            ffmpeg.avcodec_free_context(&cc);
+        }
     }
 
     /// <summary>

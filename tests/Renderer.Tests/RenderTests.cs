@@ -177,4 +177,89 @@ public class RenderTests
         Assert.Equal(45 + second.FrameCount, globalFrames.Count);
     }
 
+    /// <summary>
+    /// A 321x181 PNG sequence of a session whose frame hook draws red over the bottom row and blue
+    /// over the rest: each PNG has that size with the red row last, and the audio is beside them.
+    /// </summary>
+    [Fact]
+    public void APngSequenceHoldsEveryFrameTheRightWayUpWithTheAudioBeside() => Isolated.Run(APngSequenceBody);
+
+    private static void APngSequenceBody()
+    {
+        using var run = new GameRun(new string[0], SongLevel(GameRun.NewRoot()), ffmpeg: true);
+        run.Frames(3);
+        var texture = new Texture2D(321, 181);
+        var pixels = new byte[321 * 181 * 4];
+        for (int i = 0; i < pixels.Length; i += 4) (pixels[i], pixels[i + 2], pixels[i + 3]) = i < 321 * 4 ? ((byte)255, (byte)0, (byte)255) : ((byte)0, (byte)255, (byte)255);
+        texture.LoadRawTextureData(pixels);
+        var session = new RenderSession { OutputPath = Path.Combine(run.Root, "frames.mkv"), EndCondition = () => RenderManager.Instance.frameCount >= 20 };
+        session.FrameHooks.Add(ctx => ctx.Blit(texture));
+        var config = Config();
+        (config.OutputMode, config.RenderWidth, config.RenderHeight) = (RenderConfig.RenderOutputMode.PNGSequence, 321, 181);
+        var result = RenderAndReturn(run, session, config);
+        Assert.True(result.Success, result.ErrorMessage);
+        var folder = Path.Combine(run.Root, "frames");
+        Assert.Equal(folder, result.OutputPath);
+        var files = Directory.GetFiles(folder).Select(Path.GetFileName).Order().ToArray();
+        Assert.Equal(Enumerable.Range(0, (int)result.FrameCount).Select(i => $"{i:D6}.png").Append("audio.m4a"), files);
+        foreach (var file in files.SkipLast(1))
+        {
+            var frame = Media.DecodePng(Path.Combine(folder, file), out int width, out int height);
+            Assert.Equal((321, 181), (width, height));
+            Assert.Equal(new byte[] { 0, 0, 255 }, frame[..3]);
+            Assert.Equal(new byte[] { 255, 0, 0 }, frame[^4..^1]);
+        }
+        Assert.Equal("aac", Media.Probe(Path.Combine(folder, "audio.m4a")).Single().Codec);
+    }
+
+    /// <summary>Two renders from the window at an odd size, which this mode allows, into the same name.</summary>
+    [Fact]
+    public void ASecondPngSequenceWithTheSameNameGoesIntoANewFolder() => Isolated.Run(ASecondPngSequenceBody);
+
+    private static void ASecondPngSequenceBody()
+    {
+        var root = GameRun.NewRoot();
+        var render = Window("5 click Segment_1_PNGSequence", "5 set slider_render_width_input 321", "5 set slider_render_height_input 181",
+            "5 set input_filename_format {level}", "6 click btn_go_render");
+        using var run = new GameRun(render, SongLevel(root), root, ffmpeg: true);
+        Assert.True(run.FramesUntil(() => BackInTheEditor(run), 200000));
+        var first = Directory.GetFiles(Path.Combine(root, "Renders", "level"));
+        Assert.Contains(first, f => f.EndsWith("000000.png"));
+        run.Frames(2);
+        run.Input("click buttonRender");
+        run.Frames(1);
+        run.Input("click btn_go_render");
+        Assert.True(run.FramesUntil(() => run.Count("Scene loaded: scnEditor") == 3 && BackInTheEditor(run), 200000));
+        Assert.Equal(first, Directory.GetFiles(Path.Combine(root, "Renders", "level")));
+        Assert.Equal(first.Length, Directory.GetFiles(Path.Combine(root, "Renders", "level (2)")).Length);
+    }
+
+    /// <summary>
+    /// A cancelled sequence's folder is deleted when the render made it; a folder that was there
+    /// before keeps what it held.
+    /// </summary>
+    [Fact]
+    public void CancellingDeletesOnlyTheFolderTheRenderCreated() => Isolated.Run(CancellingDeletesOnlyTheFolderBody);
+
+    private static void CancellingDeletesOnlyTheFolderBody()
+    {
+        using var run = new GameRun(new string[0], SongLevel(GameRun.NewRoot()), ffmpeg: true);
+        run.Frames(3);
+        var existing = Directory.CreateDirectory(Path.Combine(run.Root, "existing")).FullName;
+        File.WriteAllText(Path.Combine(existing, "notes.txt"), "mine");
+        var config = Config();
+        config.OutputMode = RenderConfig.RenderOutputMode.PNGSequence;
+        foreach (var name in new[] { "new", "existing" })
+        {
+            RenderResult result = null;
+            var session = new RenderSession { OnComplete = r => result = r, OutputPath = Path.Combine(run.Root, name + ".mkv") };
+            Assert.True(session.Start(config, Path.Combine(run.Root, "level.adofai")));
+            Assert.True(run.FramesUntil(() => RenderManager.IsCapturingActive && RenderManager.Instance.framesSent >= 5, 200000));
+            RenderManager.Instance.CancelRender();
+            Assert.True(run.FramesUntil(() => result != null && scnEditor.instance, 200000));
+            Assert.False(result.Success);
+        }
+        Assert.False(Directory.Exists(Path.Combine(run.Root, "new")));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(existing, "notes.txt")));
+    }
 }
