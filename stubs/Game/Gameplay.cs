@@ -262,7 +262,7 @@ public class scrController : MonoBehaviour
             foreach (var player in scrPlayerManager.instance.players) player.AutoPlay();
     }
 
-    /// <summary>A key pressed while the level waits starts it; one pressed after its end travels on.</summary>
+    /// <summary>A key pressed while the level waits starts it with its video; one pressed after its end travels on.</summary>
     private void LateUpdate()
     {
         if (paused) return;
@@ -270,6 +270,7 @@ public class scrController : MonoBehaviour
         if (state == States.Start && anyKey)
         {
             scrConductor.instance.StartMusic();
+            if (scnGame.instance) scnGame.instance.UpdateVideo();
             ChangeState(States.Countdown);
         }
         else if (state == States.Done && anyKey && !RDC.auto)

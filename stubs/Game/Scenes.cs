@@ -145,6 +145,7 @@ public class scnGame : MonoBehaviour
         var background = new GameObject("BGStaticCam").AddComponent<Camera>();
         videoBG = Make.Child<VideoPlayer>(background.transform, "VideoBG");
         videoBG.targetCamera = background;
+        videoBG.targetTexture = new RenderTexture(Screen.width, Screen.height, 0);
         new GameObject("DecorationManager").AddComponent<scrDecorationManager>()
             .MakeDecorations(levelData.decorations, Path.GetDirectoryName(ADOBase.levelPath) ?? "");
         new GameObject("UIController").AddComponent<scrUIController>();
@@ -156,17 +157,16 @@ public class scnGame : MonoBehaviour
         isLoading = false;
     }
 
-    /// <summary>Readies the level: the planets come to life, the press-to-start text and the background video show.</summary>
+    /// <summary>Readies the level: the planets come to life and the press-to-start text shows.</summary>
     public void Play()
     {
         foreach (var player in scrPlayerManager.instance.players)
             foreach (var planet in player.planetarySystem.planetList) planet.planetRenderer.Revive();
         scrCamera.instance.SetCustomFrameRate(false, 60f);
         FindObjectOfType<scrPressToStart>()?.ShowText();
-        UpdateVideo();
     }
 
-    /// <summary>Points the video player at the level's background video, drawn into a texture of the screen's size.</summary>
+    /// <summary>Points the video player, which draws into a texture of the screen's size, at the level's background video.</summary>
     public void UpdateVideo()
     {
         string file = levelData.miscSettings.GetString("bgVideo");
@@ -174,8 +174,6 @@ public class scnGame : MonoBehaviour
         if (file.Length == 0) return;
         videoBG.url = Path.Combine(Path.GetDirectoryName(ADOBase.levelPath) ?? "", file);
         videoBG.isLooping = levelData.miscSettings.GetBool("loopVideo");
-        videoBG.targetTexture ??= new RenderTexture(Screen.width, Screen.height, 0);
-        videoBG.targetTexture.Create();
         videoBG.enabled = true;
     }
 }
