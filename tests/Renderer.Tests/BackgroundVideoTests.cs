@@ -7,10 +7,7 @@ using ADOFAIRenderer.Data;
 using ADOFAIRenderer.Util;
 using ADOFAIRenderer.Util.FFmpeg;
 using Tests;
-using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Xunit;
 using static Renderer.Tests.Renders;
 
@@ -48,7 +45,7 @@ public class BackgroundVideoTests
     [Fact]
     public void TheTargetTextureHoldsTheVideoAtTheRendersTimeLoopingOrHeld() => Isolated.Run(TheTargetTextureHoldsTheVideoBody);
 
-    private static unsafe void TheTargetTextureHoldsTheVideoBody()
+    private static void TheTargetTextureHoldsTheVideoBody()
     {
         foreach (var loop in new[] { true, false })
         {
@@ -56,19 +53,13 @@ public class BackgroundVideoTests
             run.Frames(3);
             WriteVideo(Path.Combine(run.Root, "bg.mp4"));
             var seen = new List<(double Time, byte Red, byte Green)>();
-            NativeArray<byte> buffer = default;
             var session = new RenderSession { OutputPath = Path.Combine(run.Root, "out.mkv") };
             session.FrameHooks.Add(ctx =>
             {
-                var target = scnGame.instance.videoBG.targetTexture;
-                if (!buffer.IsCreated) buffer = new NativeArray<byte>(target.width * target.height * 4, Allocator.Persistent);
-                AsyncGPUReadback.RequestIntoNativeArray(ref buffer, target, 0, TextureFormat.RGBA32, null);
-                AsyncGPUReadback.WaitAllRequests();
-                var pixel = (byte*)buffer.GetUnsafePtr();
-                seen.Add((AudioSettings.dspTime - scrConductor.instance.dspTimeSong, pixel[0], pixel[1]));
+                var pixel = Ui.Pixel(scnGame.instance.videoBG.targetTexture);
+                seen.Add((AudioSettings.dspTime - scrConductor.instance.dspTimeSong, pixel.r, pixel.g));
             });
             Assert.True(RenderAndReturn(run, session, Config()).Success);
-            buffer.Dispose();
             var checkedFrames = seen.Where(s => s.Time % 1 > 0.1 && s.Time % 1 < 0.9).ToList();
             Assert.Contains(checkedFrames, s => s.Time > 2);
             foreach (var (time, red, green) in checkedFrames)

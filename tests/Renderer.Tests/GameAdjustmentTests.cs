@@ -7,10 +7,7 @@ using ADOFAIRenderer.Core;
 using ADOFAIRenderer.Data;
 using Tests;
 using TMPro;
-using Unity.Collections;
-using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
-using UnityEngine.Rendering;
 using Xunit;
 using static Renderer.Tests.Renders;
 
@@ -24,18 +21,6 @@ public class GameAdjustmentTests
         var session = new RenderSession { OutputPath = Path.Combine(run.Root, Guid.NewGuid().ToString("N") + ".mkv"), EndCondition = () => RenderManager.Instance.frameCount >= frames };
         session.FrameHooks.Add(hook);
         return RenderAndReturn(run, session, config);
-    }
-
-    /// <summary>A texture's bottom-left pixel.</summary>
-    private static unsafe Color32 Pixel(Texture texture)
-    {
-        var buffer = new NativeArray<byte>(texture.width * texture.height * 4, Allocator.Persistent);
-        AsyncGPUReadback.RequestIntoNativeArray(ref buffer, texture, 0, TextureFormat.RGBA32, null);
-        AsyncGPUReadback.WaitAllRequests();
-        var p = (byte*)buffer.GetUnsafePtr();
-        var pixel = new Color32(p[0], p[1], p[2], p[3]);
-        buffer.Dispose();
-        return pixel;
     }
 
     /// <summary>While capturing, every frame is one render step of the clocks whatever it took, and the screen has the render's size.</summary>
@@ -110,7 +95,7 @@ public class GameAdjustmentTests
                     return;
                 }
                 var bloom = UnityEngine.Object.FindObjectOfType<VideoBloom>();
-                if (Time.frameCount > painted + 1) frames.Add((Time.frameCount, Pixel(ctx.Source), bloom.lastKernelSize, bloom.KernelSize));
+                if (Time.frameCount > painted + 1) frames.Add((Time.frameCount, Ui.Pixel(ctx.Source), bloom.lastKernelSize, bloom.KernelSize));
             });
             Assert.NotEmpty(frames);
             // The custom frame rate's render shows this frame's colour when it is deferred, the last frame's when not.
