@@ -17,7 +17,7 @@ public class AudioTests
     /// Four floors at 120 bpm whose first beat is 250 ms into the song: the floors are landed on
     /// 0.75, 1.25, 1.75 and 2.25 s after the song starts, as the render starts.
     /// </summary>
-    private static string Level(string song, double volume = 100, bool processAudio = true) =>
+    private static string Level(string song, double volume = 100) =>
         "{ \"angleData\": [0,0,0,0], \"settings\": { \"bpm\": 120, \"offset\": 250, \"countdownTicks\": 0, " +
         $"\"volume\": {volume}, \"songFilename\": \"{song}\" }} }}";
 

@@ -70,13 +70,7 @@ internal static unsafe class Media
         int w = 0, h = 0;
         Decode(path, AVMediaType.AVMEDIA_TYPE_VIDEO, cc => (w, h) = (((AVCodecContext*)cc)->width, ((AVCodecContext*)cc)->height), f =>
         {
-            var frame = (AVFrame*)f;
-            sws = ffmpeg.sws_getCachedContext(sws, w, h, (AVPixelFormat)frame->format, w, h, AVPixelFormat.AV_PIX_FMT_RGBA,
-                ffmpeg.SWS_BILINEAR | ffmpeg.SWS_ACCURATE_RND, null, null, null);
-            var rgba = new byte[w * h * 4];
-            fixed (byte* dst = rgba)
-                ffmpeg.sws_scale(sws, frame->data, frame->linesize, 0, h, new[] { dst }, new[] { w * 4 });
-            frames.Add(rgba);
+            frames.Add(Rgba((AVFrame*)f, ref sws));
         });
         ffmpeg.sws_freeContext(sws);
         (width, height) = (w, h);
@@ -99,11 +93,8 @@ internal static unsafe class Media
             Check(ffmpeg.avcodec_send_packet(cc, pkt));
             Check(ffmpeg.avcodec_receive_frame(cc, frame));
             (width, height) = (frame->width, frame->height);
-            var sws = ffmpeg.sws_getContext(width, height, (AVPixelFormat)frame->format, width, height, AVPixelFormat.AV_PIX_FMT_RGBA,
-                ffmpeg.SWS_POINT, null, null, null);
-            var rgba = new byte[width * height * 4];
-            fixed (byte* dst = rgba)
-                ffmpeg.sws_scale(sws, frame->data, frame->linesize, 0, height, new[] { dst }, new[] { width * 4 });
+            SwsContext* sws = null;
+            var rgba = Rgba(frame, ref sws);
             ffmpeg.sws_freeContext(sws);
             return rgba;
         }
@@ -113,6 +104,18 @@ internal static unsafe class Media
             ffmpeg.av_packet_free(&pkt);
             ffmpeg.avcodec_free_context(&cc);
         }
+    }
+
+    /// <summary>A decoded picture as RGBA rows top-down, through a scaler context kept for the next picture.</summary>
+    private static byte[] Rgba(AVFrame* frame, ref SwsContext* sws)
+    {
+        int w = frame->width, h = frame->height;
+        sws = ffmpeg.sws_getCachedContext(sws, w, h, (AVPixelFormat)frame->format, w, h, AVPixelFormat.AV_PIX_FMT_RGBA,
+            ffmpeg.SWS_BILINEAR | ffmpeg.SWS_ACCURATE_RND, null, null, null);
+        var rgba = new byte[w * h * 4];
+        fixed (byte* dst = rgba)
+            ffmpeg.sws_scale(sws, frame->data, frame->linesize, 0, h, new[] { dst }, new[] { w * 4 });
+        return rgba;
     }
 
     /// <summary>
