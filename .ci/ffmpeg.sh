@@ -7,7 +7,7 @@
 #
 #   .ci/ffmpeg.sh DIR
 set -euo pipefail
-dest=${1:?usage: ffmpeg.sh DIR}
+dest=$(realpath -m -- "${1:?usage: ffmpeg.sh DIR}")
 cache=${FFMPEG_CACHE:-$HOME/.cache/ffmpeg-7.1}
 libs="libavcodec libavformat libavutil libswresample libswscale"
 
