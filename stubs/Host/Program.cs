@@ -10,6 +10,9 @@
 //   async <KeyCode> down|up <ms>   a SkyHook event with its time
 //   click <name>                   click the UI object with that GameObject name or element id
 //   set <name> <value>             set that control's value as a user would (no value: empty text)
+//   language <SystemLanguage>      change the game's language as its settings do
+//   focus false|true               the game window loses or gets back focus
+//   screen                         print each active UI text and each control's shown state
 //   quit                           Application.Quit
 using System;
 using System.Collections.Generic;
@@ -192,6 +195,16 @@ public static class Program
                     var setParts = e.Split(' ', 3);
                     Set(Find(p[1]), setParts.Length > 2 ? setParts[2] : "");
                     break;
+                case "language":
+                    RDString.ChangeLanguage(Enum.Parse<SystemLanguage>(p[1]));
+                    break;
+                case "focus":
+                    Engine.SetFocused(bool.Parse(p[1]));
+                    break;
+                case "screen":
+                    foreach (var root in UnityEngine.Object.FindObjectsOfType<Transform>().Where(t => t.parent == null))
+                        PrintScreen(root, new HashSet<TMP_Text>());
+                    break;
                 case "quit":
                     Application.Quit();
                     break;
@@ -251,6 +264,41 @@ public static class Program
                 break;
         }
     }
+
+    /// <summary>
+    /// Prints, in hierarchy order, each active text and each control's shown state (toggle on/off,
+    /// slider value, input field text, dropdown caption), one line each with its object's name. A
+    /// text that a control shows as its state is not printed again, nor a field's placeholder once
+    /// the field holds text.
+    /// </summary>
+    private static void PrintScreen(Transform t, HashSet<TMP_Text> controlTexts)
+    {
+        if (!t.gameObject.activeSelf) return;
+        foreach (var c in t.GetComponents<Behaviour>().Where(c => c.isActiveAndEnabled))
+        {
+            if (c is TMP_InputField f)
+            {
+                controlTexts.Add(f.textComponent);
+                if (f.text.Length > 0 && f.placeholder is TMP_Text placeholder) controlTexts.Add(placeholder);
+            }
+            if (c is TMP_Dropdown d) controlTexts.Add(d.captionText);
+            string shown = c switch
+            {
+                Toggle toggle => toggle.isOn ? "toggle on" : "toggle off",
+                Slider slider => "slider " + slider.value.ToString(CultureInfo.InvariantCulture),
+                TMP_InputField field => "field " + Quote(field.text),
+                TMP_Dropdown dropdown => "dropdown " + Quote(dropdown.captionText?.text ?? ""),
+                TMP_Text text when text.text.Length > 0 && !controlTexts.Contains(text) => "text " + Quote(text.text),
+                Text text when text.text.Length > 0 => "text " + Quote(text.text),
+                _ => null,
+            };
+            if (shown != null)
+                Console.WriteLine($"[Screen] {t.gameObject.name}: {shown}{(c is Selectable { interactable: false } ? " (blocked)" : "")}");
+        }
+        foreach (Transform child in t) PrintScreen(child, controlTexts);
+    }
+
+    private static string Quote(string text) => "\"" + text.Replace("\n", "\\n") + "\"";
 
     private static bool IsSettable(Selectable s) => s is Toggle or Slider or TMP_InputField or TMP_Dropdown;
 

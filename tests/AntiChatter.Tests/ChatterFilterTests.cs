@@ -1,5 +1,4 @@
 using AntiChatter.Core;
-using UnityEngine;
 using Xunit;
 using static AntiChatter.Tests.Play;
 
@@ -86,9 +85,9 @@ public class ChatterFilterTests
         run.Frames(12);
         if (loseFocus)
         {
-            Engine.SetFocused(false);
+            run.Input("focus false");
             run.Frames(1);
-            Engine.SetFocused(true);
+            run.Input("focus true");
         }
         else
         {

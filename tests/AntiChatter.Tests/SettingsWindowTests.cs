@@ -22,6 +22,7 @@ public class SettingsWindowTests
                    "6 set antichatter_threshold_ms 12.3",
                    "7 set antichatter_hold_bounce false",
                    "8 set antichatter_enabled false",
+                   "9 screen",
                    "10 set antichatter_threshold_ms 40",
                    "12 key F8 down", "13 key F8 up",
                }))
@@ -36,6 +37,9 @@ public class SettingsWindowTests
             Assert.Equal(12.3, AntiChatterConfig.ThresholdMs);
             Assert.False(AntiChatterConfig.HoldBounceProtection);
             Assert.Contains("'antichatter_threshold_ms' is blocked", run.Output);
+            Assert.Contains(string.Join("\n", "[Screen] antichatter_enabled: toggle off", "[Screen] Label: text \"Filter key chatter\"",
+                "[Screen] antichatter_threshold_ms: slider 12.3 (blocked)", "[Screen] Label: text \"Threshold (ms)\"",
+                "[Screen] antichatter_threshold_ms_input: field \"12.3\" (blocked)", "[Screen] antichatter_hold_bounce: toggle off"), run.Output.Replace("\r", ""));
             Assert.Contains("\"ThresholdMs\": 12.3", File.ReadAllText(Path.Combine(root, "UserData", "AntiChatter", "Settings.json")));
             Assert.Null(GameObject.Find("antichatter_window"));
         }
@@ -68,10 +72,10 @@ public class SettingsWindowTests
         using var run = Start(new[] { "3 key F8 down", "4 key F8 up" });
         run.Frames(5);
         Assert.Equal("Filter key chatter", Text("antichatter_enabled/Label"));
-        RDString.ChangeLanguage(SystemLanguage.Korean);
+        run.Input("language Korean");
         Assert.Equal("키 채터링 걸러내기", Text("antichatter_enabled/Label"));
         Assert.Equal("AntiChatter (F8 키로 열기/닫기)", Text("antichatter_window/TopBar/Title"));
-        RDString.ChangeLanguage(SystemLanguage.English);
+        run.Input("language English");
         Assert.Equal("Filter key chatter", Text("antichatter_enabled/Label"));
     }
 

@@ -56,9 +56,9 @@ public class DialogTests
     {
         using var run = new GameRun(new[] { "3 click buttonRender", "5 set slider_video_fps 30" }, Level, ffmpeg: true);
         run.Frames(5);
-        RDString.ChangeLanguage(SystemLanguage.Korean);
+        run.Input("language Korean");
         Assert.Equal(("렌더 설정", "영상 FPS", "(수정됨)"), (Text("RendererMod_RenderConfig/TopBar/Title"), Text("slider_video_fps/Label"), Dropdown("dd_presets").Shown));
-        RDString.ChangeLanguage(SystemLanguage.English);
+        run.Input("language English");
         Assert.Equal(("Render Settings", "Video FPS", "(Modified)"), (Text("RendererMod_RenderConfig/TopBar/Title"), Text("slider_video_fps/Label"), Dropdown("dd_presets").Shown));
     }
 
