@@ -39,7 +39,7 @@ public class SettingsWindowTests
             Assert.Contains("'antichatter_threshold_ms' is blocked", run.Output);
             Assert.Contains(string.Join("\n", "[Screen] antichatter_enabled: toggle off", "[Screen] Label: text \"Filter key chatter\"",
                 "[Screen] antichatter_threshold_ms: slider 12.3 (blocked)", "[Screen] Label: text \"Threshold (ms)\"",
-                "[Screen] antichatter_threshold_ms_input: field \"12.3\" (blocked)", "[Screen] antichatter_hold_bounce: toggle off"), run.Output.Replace("\r", ""));
+                "[Screen] antichatter_threshold_ms_input: field \"12.3\" (blocked)", "[Screen] antichatter_hold_bounce: toggle off"), run.Output);
             Assert.Contains("\"ThresholdMs\": 12.3", File.ReadAllText(Path.Combine(root, "UserData", "AntiChatter", "Settings.json")));
             Assert.Null(GameObject.Find("antichatter_window"));
         }
