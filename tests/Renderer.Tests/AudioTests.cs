@@ -37,10 +37,10 @@ public class AudioTests
         audio.Skip((int)(0.8 * rate) * channels).Take((int)(0.4 * rate) * channels).ToArray();
 
     /// <summary>
-    /// The Data songs hold 2.5 s of silence but for a 1 kHz burst from 1.25 s, on the second beat.
-    /// The burst lands at 1.25 s of the video, and for the MP3 one header frame (1152 samples of
-    /// silence, which the game plays too) later; FFmpeg places a Vorbis stream's first samples 128
-    /// in, 2.9 ms late.
+    /// The songs hold 2.5 s of silence but for a 1 kHz burst from 1.25 s, on the second beat, to
+    /// 1.5 s; the Ogg Vorbis song's burst runs to its last sample. The burst lands at 1.25 s of the
+    /// video to the millisecond, and for the MP3 one header frame (1152 samples of silence, which
+    /// the game plays too) later.
     /// </summary>
     [Fact]
     public void TheSongIsInTheOutputInTimeWithTheVideo() => Isolated.Run(TheSongIsInTheOutputInTimeWithTheVideoBody);
@@ -51,14 +51,14 @@ public class AudioTests
         Media.WriteWav(Path.Combine(root, "burst.wav"), 44100, 2, 2.5, (i, c) => i >= 55125 && i < 66150 ? Media.Sine(i, 44100, 1000) : 0);
         File.Copy(Data("burst.ogg"), Path.Combine(root, "burst.ogg"));
         File.Copy(Data("burst.mp3"), Path.Combine(root, "burst.mp3"));
-        foreach (var (song, expected) in new[] { ("burst.wav", 1.25), ("burst.ogg", 1.25 + 128 / 44100.0), ("burst.mp3", 1.25 + 1152 / 44100.0) })
+        foreach (var (song, start, end) in new[] { ("burst.wav", 1.25, 1.5), ("burst.ogg", 1.25, 2.5), ("burst.mp3", 1.25 + 1152 / 44100.0, 1.5 + 1152 / 44100.0) })
         {
             File.WriteAllText(Path.Combine(root, "level.adofai"), Level(song));
             using var run = new GameRun(new string[0], Level(song), root, ffmpeg: true);
             run.Frames(3);
             var audio = RenderAudio(run, out int rate, out int channels);
-            var onsets = Media.Onsets(audio, rate, channels, 1000);
-            Assert.True(onsets.Count == 1 && Math.Abs(onsets[0] - expected) < 0.004, $"{song}: {string.Join(", ", onsets)}");
+            var bursts = Media.Bursts(audio, rate, channels, 1000);
+            Assert.True(bursts.Count == 1 && Math.Abs(bursts[0].Start - start) < 0.001 && Math.Abs(bursts[0].End - end) < 0.001, $"{song}: {string.Join(", ", bursts)}");
         }
     }
 
@@ -72,7 +72,7 @@ public class AudioTests
         using var run = new GameRun(new string[0], Level("silence.wav"), root, ffmpeg: true);
         run.Frames(3);
         var audio = RenderAudio(run, out int rate, out int channels);
-        var onsets = Media.Onsets(audio, rate, channels, 2000);
+        var onsets = Media.Bursts(audio, rate, channels, 2000).Select(b => b.Start).ToList();
         Assert.Equal(4, onsets.Count);
         foreach (var (onset, floor) in onsets.Zip(new[] { 0.75, 1.25, 1.75, 2.25 }))
             Assert.InRange(onset, floor - 0.004, floor + 0.004);

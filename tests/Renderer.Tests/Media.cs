@@ -187,10 +187,11 @@ internal static unsafe class Media
     }
 
     /// <summary>
-    /// The start times (s) of the bursts of a frequency in interleaved samples: the 2 ms windows
-    /// where its level (Goertzel, channels mixed) rises past half the loudest window's.
+    /// The start and end times (s) of the bursts of a frequency in interleaved samples: the 2 ms
+    /// windows where its level (Goertzel, channels mixed) rises past half the loudest window's, to
+    /// the end of the last window before it falls back.
     /// </summary>
-    public static List<double> Onsets(float[] samples, int rate, int channels, double hz)
+    public static List<(double Start, double End)> Bursts(float[] samples, int rate, int channels, double hz)
     {
         int window = rate / 500, count = samples.Length / channels / window;
         var levels = new double[count];
@@ -207,10 +208,12 @@ internal static unsafe class Media
             levels[w] = Math.Sqrt(Math.Max(0, s1 * s1 + s2 * s2 - coefficient * s1 * s2));
         }
         double half = levels.Max() / 2;
-        var onsets = new List<double>();
+        var bursts = new List<(double Start, double End)>();
         for (int w = 0; w < count; w++)
-            if (levels[w] > half && (w == 0 || levels[w - 1] <= half)) onsets.Add((double)w * window / rate);
-        return onsets;
+            if (levels[w] > half && (w == 0 || levels[w - 1] <= half)) bursts.Add(((double)w * window / rate, 0));
+            else if (levels[w] <= half && w > 0 && levels[w - 1] > half) bursts[^1] = (bursts[^1].Start, (double)w * window / rate);
+        if (count > 0 && levels[count - 1] > half) bursts[^1] = (bursts[^1].Start, (double)count * window / rate);
+        return bursts;
     }
 
     /// <summary>The frequency of a tone from its rising zero crossings, on channel 0.</summary>

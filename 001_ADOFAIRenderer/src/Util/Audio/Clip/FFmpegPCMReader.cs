@@ -143,12 +143,14 @@ internal sealed class FFmpegPCMReader : IPCMReader
 		}
 	}
 
-	// Reads every packet once to find the first audio PTS and the summed audio
-	// duration, then rewinds to the first packet.
+	// Reads every packet once to find the first audio PTS and the end of the last audio packet,
+	// then rewinds to the first packet. A packet that ends by time 0 only primes the decoder
+	// (Ogg Vorbis's first decodes to no samples), so the song starts at the next. Summed packet
+	// durations would fall short of a Vorbis stream's end.
 	private unsafe void ScanPackets(out long firstPts, out long frames)
 	{
 		firstPts = ffmpeg.AV_NOPTS_VALUE;
-		long audioDuration = 0;
+		long audioEnd = 0;
 		AVPacket* probe = ffmpeg.av_packet_alloc();
 		try
 		{
@@ -157,9 +159,11 @@ internal sealed class FFmpegPCMReader : IPCMReader
 			{
 				if (probe->stream_index == _streamIndex)
 				{
-					if (firstPts == ffmpeg.AV_NOPTS_VALUE && probe->pts != ffmpeg.AV_NOPTS_VALUE)
+					if (firstPts == ffmpeg.AV_NOPTS_VALUE && probe->pts != ffmpeg.AV_NOPTS_VALUE
+						&& probe->pts + probe->duration > 0)
 						firstPts = probe->pts;
-					audioDuration += probe->duration;
+					if (probe->pts != ffmpeg.AV_NOPTS_VALUE)
+						audioEnd = probe->pts + probe->duration;
 				}
 				ffmpeg.av_packet_unref(probe);
 			}
@@ -177,7 +181,7 @@ internal sealed class FFmpegPCMReader : IPCMReader
 		}
 		// A stream with no packet timestamp is treated as starting at 0.
 		if (firstPts == ffmpeg.AV_NOPTS_VALUE) firstPts = 0;
-		frames = ffmpeg.av_rescale_q(audioDuration, _timeBase, new AVRational { num = 1, den = SampleRate });
+		frames = ffmpeg.av_rescale_q(audioEnd - firstPts, _timeBase, new AVRational { num = 1, den = SampleRate });
 		var rewind = ffmpeg.av_seek_frame(_format, _streamIndex, firstPts, ffmpeg.AVSEEK_FLAG_BACKWARD);
 		if (rewind < 0)
 		{
