@@ -209,10 +209,13 @@ internal static unsafe class Media
         }
         double half = levels.Max() / 2;
         var bursts = new List<(double Start, double End)>();
-        for (int w = 0; w < count; w++)
-            if (levels[w] > half && (w == 0 || levels[w - 1] <= half)) bursts.Add(((double)w * window / rate, 0));
-            else if (levels[w] <= half && w > 0 && levels[w - 1] > half) bursts[^1] = (bursts[^1].Start, (double)w * window / rate);
-        if (count > 0 && levels[count - 1] > half) bursts[^1] = (bursts[^1].Start, (double)count * window / rate);
+        // One step past the last window, where a burst still going ends.
+        for (int w = 0; w <= count; w++)
+        {
+            bool above = w < count && levels[w] > half, before = w > 0 && levels[w - 1] > half;
+            if (above && !before) bursts.Add(((double)w * window / rate, 0));
+            else if (!above && before) bursts[^1] = (bursts[^1].Start, (double)w * window / rate);
+        }
         return bursts;
     }
 

@@ -157,13 +157,11 @@ internal sealed class FFmpegPCMReader : IPCMReader
 			int result;
 			while ((result = ffmpeg.av_read_frame(_format, probe)) >= 0)
 			{
-				if (probe->stream_index == _streamIndex)
+				if (probe->stream_index == _streamIndex && probe->pts != ffmpeg.AV_NOPTS_VALUE)
 				{
-					if (firstPts == ffmpeg.AV_NOPTS_VALUE && probe->pts != ffmpeg.AV_NOPTS_VALUE
-						&& probe->pts + probe->duration > 0)
+					audioEnd = probe->pts + probe->duration;
+					if (firstPts == ffmpeg.AV_NOPTS_VALUE && audioEnd > 0)
 						firstPts = probe->pts;
-					if (probe->pts != ffmpeg.AV_NOPTS_VALUE)
-						audioEnd = probe->pts + probe->duration;
 				}
 				ffmpeg.av_packet_unref(probe);
 			}
