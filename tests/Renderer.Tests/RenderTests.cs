@@ -66,7 +66,7 @@ public class RenderTests
                  {
                      (Codec.H265, RateControlMode.VBR, "mkv", "hevc", "aac"),
                      (Codec.VP9, RateControlMode.CQP, "webm", "vp9", "opus"),
-                     (Codec.AV1, RateControlMode.VBR, "mkv", "av1", "opus"),
+                     (Codec.AV1, RateControlMode.CBR, "mkv", "av1", "opus"),
                  })
         {
             var result = RenderAndReturn(run, new RenderSession { OutputPath = Path.Combine(root, "out." + extension) }, Config(codec, mode, extension));
@@ -76,6 +76,7 @@ public class RenderTests
             Assert.Equal(audio, streams.Single(s => s.Type == AVMediaType.AVMEDIA_TYPE_AUDIO).Codec);
             Assert.Contains($"Video encoder started: 320x180 @ 30 fps, {mode}", run.Output);
         }
+        Assert.Contains("Video encoder: libsvtav1 ", run.Output);
         var software = Config();
         software.VideoConfig.ForceSoftwareEncoder = true;
         RenderAndReturn(run, new RenderSession { OutputPath = Path.Combine(root, "software.mkv") }, software);

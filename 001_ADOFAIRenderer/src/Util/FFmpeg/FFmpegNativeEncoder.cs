@@ -328,6 +328,9 @@ internal sealed unsafe class FFmpegNativeEncoder : IRenderEncoder
                 else if (encoder == VideoEncoder.LibvpxVP9)
                     // libvpx switches to CBR when minrate, maxrate and the bitrate are equal.
                     codecContext->rc_min_rate = targetBitrate;
+                else if (encoder == VideoEncoder.LibSvtAv1)
+                    // SVT-AV1 serves CBR only in low delay, and rejects a maximum bitrate equal to the target.
+                    SetOption(codecContext, "svtav1-params", "pred-struct=1:mbr=0");
                 break;
 
             case RateControlMode.VBR:
