@@ -209,8 +209,8 @@ namespace ADOFAIRenderer.Core
             stage = RenderStage.None;
         }
         /// <summary>
-        /// Called from OnDestroy. It marks an unfinished render as failed, releases every encoder
-        /// created, waits briefly for the render thread, then deletes unfinished output.
+        /// Called from OnDestroy. It marks an unfinished render as failed, waits briefly for the
+        /// render thread, releases every encoder created, then deletes unfinished output.
         /// </summary>
         public void CleanUpActiveRender()
         {
@@ -218,14 +218,20 @@ namespace ADOFAIRenderer.Core
                 MarkFailed("the game exited or RenderManager was destroyed during rendering.");
 
             ResetRenderState(false);
+            // The join is bounded so that destroying the component cannot hang the game. The
+            // thread is a background thread and does not keep the process alive.
+            if (RenderThread != null && RenderThread.IsAlive)
+                RenderThread.Join(200);
             AudioSpectrumGenerator.Clear();
             AudioMixer?.Dispose();
             AudioMixer = null;
             ResetFrameHookState();
-            if (_activeEncoder != null)
+            // Read once: the render thread clears the field when it unregisters its encoder.
+            IRenderEncoder activeEncoder = _activeEncoder;
+            if (activeEncoder != null)
             {
                 Melon<RenderMod>.Logger.Msg("Game exit or RenderManager destruction detected: Disposing encoder resources.");
-                _activeEncoder.Dispose();
+                activeEncoder.Dispose();
                 _activeEncoder = null;
             }
             lock (_allEncoderInstances)
@@ -242,10 +248,6 @@ namespace ADOFAIRenderer.Core
                     _allEncoderInstances.Clear();
                 }
             }
-            // The join is bounded so that destroying the component cannot hang the game. The
-            // thread is a background thread and does not keep the process alive.
-            if (RenderThread != null && RenderThread.IsAlive)
-                RenderThread.Join(200);
             DeleteIncompleteOutputFile();
         }
         private bool DeleteIncompleteOutputFile()
@@ -959,11 +961,13 @@ namespace ADOFAIRenderer.Core
                 Thread renderThread = RenderThread;
                 // Bounded wait. The thread checks for an abort between frames.
                 if (renderThread != null && renderThread.IsAlive)
-                    RenderThread.Join(2000);
+                    renderThread.Join(2000);
 
-                if (_activeEncoder != null)
+                // Read once: the render thread clears the field when it unregisters its encoder.
+                IRenderEncoder activeEncoder = _activeEncoder;
+                if (activeEncoder != null)
                 {
-                    _activeEncoder.Dispose();
+                    activeEncoder.Dispose();
                     _activeEncoder = null;
                 }
 

@@ -154,7 +154,7 @@ internal class SegmentedControl<T> : O5Object
                 (EventTriggerType.PointerExit, (BaseEventData _) => OnSegmentHoverExit(item)),
                 (EventTriggerType.PointerDown, (BaseEventData e) => { if (IsLeftPress(e)) OnSegmentPressEnter(item); }),
                 (EventTriggerType.PointerUp, (BaseEventData _) => OnSegmentPressExit(item)),
-                (EventTriggerType.PointerClick, (BaseEventData e) => { if (IsLeftPress(e)) SelectOption(item.Option.Value); })
+                (EventTriggerType.PointerClick, (BaseEventData e) => { if (IsLeftPress(e) && !_blocked) SelectOption(item.Option.Value); })
             );
         }
 

@@ -14,7 +14,7 @@ public class scrFloorPatch
 		var floors = scrLevelMaker.instance.listFloors;
 		if (!floors.Contains(__instance)) return true;
 		// Listed floors skip portal particles once rendering is initialized with NonTile on.
-		return RenderManager.Instance.stage < RenderStage.Initialized || !RenderManager.Instance.Configuration.AdvancedConfig.NonTile;
+		return !RenderManager.Instance || RenderManager.Instance.stage < RenderStage.Initialized || !RenderManager.Instance.Configuration.AdvancedConfig.NonTile;
 	}
 
 	[HarmonyPostfix]

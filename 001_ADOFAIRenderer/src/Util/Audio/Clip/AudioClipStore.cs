@@ -300,7 +300,10 @@ internal sealed class AudioClipStore : IDisposable
 
 		lock (_poolLock)
 		{
-			_chunkPool.Push(data);
+			// Checked again under the lock Dispose drains with, so an array returned while it
+			// drains is not pooled.
+			if (_disposed) AddAllocated(-((long)data.Length) * 4);
+			else _chunkPool.Push(data);
 		}
 	}
 
