@@ -190,8 +190,8 @@ namespace AntiChatter.Core
             {
                 double totalLength = System.Math.PI * (floor.holdLength * 2 + 1);
                 if (totalLength <= 0.0) return false;
-                double hitAngle = 1.0 - (anglePerSixtyFrames / totalLength);
-                return floor.holdCompletion <= hitAngle;
+                double completionCutoff = 1.0 - (anglePerSixtyFrames / totalLength);
+                return floor.holdCompletion <= completionCutoff;
             }
             else
             {
@@ -200,8 +200,8 @@ namespace AntiChatter.Core
                 // excluded.
                 if (floor.angleLength <= 0.0) return false;
                 float marginScale = floor.nextfloor != null ? (float)floor.nextfloor.marginScale : 1f;
-                double hitAngle = 1.0 - (anglePerSixtyFrames * marginScale / floor.angleLength);
-                return floor.holdCompletion < hitAngle;
+                double completionCutoff = 1.0 - (anglePerSixtyFrames * marginScale / floor.angleLength);
+                return floor.holdCompletion < completionCutoff;
             }
         }
 
@@ -343,9 +343,9 @@ namespace AntiChatter.Core
         public static void CleanupStaleEarlyReleases(scrPlayer player)
         {
             if (player == null) return;
-            int cFsid = player.alive && player.currFloor != null ? player.currFloor.seqID : -1;
+            int currentFloorSeqId = player.alive && player.currFloor != null ? player.currFloor.seqID : -1;
 
-            if (ConfirmedEarlyHoldReleases.TryGetValue(player, out var confirmed) && confirmed.FloorSeqId != cFsid)
+            if (ConfirmedEarlyHoldReleases.TryGetValue(player, out var confirmed) && confirmed.FloorSeqId != currentFloorSeqId)
                 ConfirmedEarlyHoldReleases.Remove(player);
 
             if (PendingEarlyHoldReleases.Count == 0) return;
@@ -362,7 +362,7 @@ namespace AntiChatter.Core
                 else
                     isDown = false;
 
-                if (kvp.Value.FloorSeqId != cFsid || isDown)
+                if (kvp.Value.FloorSeqId != currentFloorSeqId || isDown)
                 {
                     toRemove ??= new List<(scrPlayer, AnyKeyCode)>();
                     toRemove.Add(kvp.Key);
@@ -487,11 +487,11 @@ namespace AntiChatter.Core
                 // A pending entry keeps the completion and tick from the first check, so a
                 // confirmed release reflects when the key actually went up, not when the window
                 // expired.
-                float hcAtRelease = isPending ? pending.HoldCompletionAtRelease : currentHoldCompletion;
+                float holdCompletionAtRelease = isPending ? pending.HoldCompletionAtRelease : currentHoldCompletion;
                 long releaseTick = isPending ? pending.ReleaseTick : now;
 
                 PendingEarlyHoldReleases.Remove((player, holdKey));
-                ConfirmedEarlyHoldReleases[player] = new EarlyReleaseInfo(floorSeqId, hcAtRelease, releaseTick);
+                ConfirmedEarlyHoldReleases[player] = new EarlyReleaseInfo(floorSeqId, holdCompletionAtRelease, releaseTick);
                 return false;
             }
             else if (holdKey.value is KeyCode kc)
@@ -521,12 +521,12 @@ namespace AntiChatter.Core
                     }
                 }
 
-                float hcAtRelease = isPending ? pending.HoldCompletionAtRelease : currentHoldCompletion;
+                float holdCompletionAtRelease = isPending ? pending.HoldCompletionAtRelease : currentHoldCompletion;
 
                 PendingEarlyHoldReleases.Remove((player, holdKey));
                 // The sync path stores the current stopwatch tick as the release tick, even when a
                 // pending entry exists.
-                ConfirmedEarlyHoldReleases[player] = new EarlyReleaseInfo(floorSeqId, hcAtRelease, nowStopwatchTicks);
+                ConfirmedEarlyHoldReleases[player] = new EarlyReleaseInfo(floorSeqId, holdCompletionAtRelease, nowStopwatchTicks);
                 return false;
             }
             return false;

@@ -83,10 +83,11 @@ internal static class AsyncInputPatch
     }
 
     /// <summary>
-    /// Finds the earliest pending release that has become due by <paramref name="upToTick"/>,
-    /// processes it with its original timestamp, and repeats until no more pending releases
-    /// are due within the current simulation window. This preserves correct ordering between
-    /// multiple overlapping pending releases and the incoming async input events.
+    /// Finds the earliest pending release whose bounce window has ended by
+    /// <paramref name="upToTick"/>, processes it at the tick where that window ends, and repeats
+    /// (at most eight times) while further pending releases are due within the current simulation
+    /// window. This preserves correct ordering between multiple overlapping pending releases and
+    /// the incoming async input events.
     /// </summary>
     private static void FlushExpiredPendingReleasesUpTo(scrController controller, long upToTick)
     {
@@ -112,7 +113,7 @@ internal static class AsyncInputPatch
 
     [HarmonyPatch(typeof(scrController), nameof(scrController.UpdateInput))]
     [HarmonyPrefix]
-    private static void UpdateInputPrefix(scrController __instance, out (bool AnyAsyncInputTriggered, List<List<SkyHookEvent>>? QueuedSimulationSteps) __state)
+    private static void UpdateInputPrefix(scrController __instance, out (bool AnyAsyncInputTriggered, List<List<SkyHookEvent>>? DeferredSimulationSteps) __state)
     {
         // The default (false, null) is what the postfix receives on every early return, so it has
         // no steps to replay.
@@ -139,9 +140,9 @@ internal static class AsyncInputPatch
         {
             var step = steps[stepIdx];
             // A step's tick is taken from its first event.
-            var frameTick = step[0].GetTimeInTicks();
+            var stepTick = step[0].GetTimeInTicks();
 
-            FlushExpiredPendingReleasesUpTo(__instance, frameTick);
+            FlushExpiredPendingReleasesUpTo(__instance, stepTick);
 
             InputDebounceManager.FilterAsyncSimulationStep(step, out var validEvents, out var anyTriggered);
             if (anyTriggered)
@@ -174,7 +175,7 @@ internal static class AsyncInputPatch
 
     [HarmonyPatch(typeof(scrController), nameof(scrController.UpdateInput))]
     [HarmonyPostfix]
-    private static void UpdateInputPostfix(scrController __instance, (bool AnyAsyncInputTriggered, List<List<SkyHookEvent>>? QueuedSimulationSteps) __state)
+    private static void UpdateInputPostfix(scrController __instance, (bool AnyAsyncInputTriggered, List<List<SkyHookEvent>>? DeferredSimulationSteps) __state)
     {
         // If AsyncInputManager is inactive, the steps deferred by the prefix are discarded.
         if (!AsyncInputManager.isActive || !IsAnyAsyncKeyboardActive()) return;
@@ -185,15 +186,15 @@ internal static class AsyncInputPatch
         // deferred steps are replayed.
         InputDebounceManager.RestoreReconnectedAsyncHoldKeys();
 
-        if (__state.QueuedSimulationSteps != null && ProcessKeyInputsDelegate != null)
+        if (__state.DeferredSimulationSteps != null && ProcessKeyInputsDelegate != null)
         {
-            for (var i = 0; i < __state.QueuedSimulationSteps.Count; i++)
+            for (var i = 0; i < __state.DeferredSimulationSteps.Count; i++)
             {
-                var step = __state.QueuedSimulationSteps[i];
-                var frameTick = step[0].GetTimeInTicks();
+                var step = __state.DeferredSimulationSteps[i];
+                var stepTick = step[0].GetTimeInTicks();
 
                 // Process any pending releases that fall before this step
-                FlushExpiredPendingReleasesUpTo(__instance, frameTick);
+                FlushExpiredPendingReleasesUpTo(__instance, stepTick);
 
                 // Filter this step against the now-updated pending releases
                 InputDebounceManager.FilterAsyncSimulationStep(step, out var validEvents, out var anyTriggered);
@@ -207,7 +208,7 @@ internal static class AsyncInputPatch
                     AsyncInputManager.keyDownMask.Clear();
                     AsyncInputManager.keyUpMask.Clear();
                     ApplyEventsToAsyncMasks(validEvents);
-                    ProcessKeyInputsDelegate(__instance, frameTick);
+                    ProcessKeyInputsDelegate(__instance, stepTick);
                 }
 
                 InputDebounceManager.RestoreReconnectedAsyncHoldKeys();
@@ -274,7 +275,7 @@ internal static class AsyncInputPatch
         // All keys checked in this call share one timestamp.
         var ticks = InputDebounceManager.GetStopwatchTicks();
 
-        var hasPendingOrHardRelease = false;
+        var anyKeyReleased = false;
 
         for (var i = 0; i < heldKeys.Count; i++)
         {
@@ -290,14 +291,14 @@ internal static class AsyncInputPatch
                 }
                 else
                 {
-                    hasPendingOrHardRelease = true;
+                    anyKeyReleased = true;
                 }
             }
         }
 
         // Example: while holding A and B, both are removed and only A is restored, so the result
         // is true. If both are restored the result becomes false and the release is hidden.
-        __result = hasPendingOrHardRelease;
+        __result = anyKeyReleased;
     }
 
     [HarmonyPatch(typeof(scrPlayer), "UpdateHoldBehavior")]
