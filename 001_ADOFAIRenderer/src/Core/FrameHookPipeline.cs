@@ -7,7 +7,7 @@ using UnityEngine;
 namespace ADOFAIRenderer.Core
 {
     /// <summary>
-    /// 负责管理和调度 OnFrameHook 生命周期回调链路。
+    /// 负责管理和调度帧钩子的生命周期回调链路。
     /// 维护两块预分配的 PingPong RenderTexture 缓冲区以接收链式渲染输出。
     /// 仅当注册的回调数大于 0 时才生效，零开销。
     /// </summary>
@@ -24,7 +24,7 @@ namespace ADOFAIRenderer.Core
         private RenderTextureFormat _format;
 
         /// <summary>
-        /// 按序执行所登记的所有 OnFrameHook 钩子
+        /// 按序执行所登记的所有帧钩子
         /// </summary>
         public RenderTexture Process(RenderTexture sourceTexture, long frameIndex, long renderFrameIndex, double videoTime, double renderFps, double videoFps, IReadOnlyList<Action<FrameHookContext>> hooks)
         {

@@ -403,12 +403,12 @@ namespace ADOFAIRenderer.Core
                         RenderPreset preset = jsonObj.ToObject<RenderPreset>(JsonSerializer.Create(serializerSettings));
                         if (preset != null)
                         {
-                            string filenameName = Path.GetFileNameWithoutExtension(file);
+                            string nameFromFile = Path.GetFileNameWithoutExtension(file);
                             // Presets saved without a name take the file name, without its
                             // extension.
                             if (string.IsNullOrWhiteSpace(preset.Name))
                             {
-                                preset.Name = filenameName;
+                                preset.Name = nameFromFile;
                             }
 
                             // Names are compared case-insensitively. The first file seen keeps the

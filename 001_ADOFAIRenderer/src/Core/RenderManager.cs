@@ -38,7 +38,7 @@ namespace ADOFAIRenderer.Core
         /// Cap on the bytes held by queued frames, 4 GiB. ComputeQueueFrameLimit divides it by the
         /// size of one frame.
         /// </summary>
-        public const long MaxQueuedBytes = (long)4L * 1024 * 1024 * 1024;
+        public const long MaxQueuedBytes = 4L * 1024 * 1024 * 1024;
         private const int ThrottleWaitMilliseconds = 10;
         private volatile bool _isRenderCancelled;
         private volatile bool _renderFailed;
@@ -46,10 +46,10 @@ namespace ADOFAIRenderer.Core
         private readonly Stopwatch _renderStopwatch = new Stopwatch();
         public static RenderManager Instance { get; private set; }
         /// <summary>
-        /// The bool cast uses Unity's object test, so a destroyed instance counts as absent.
+        /// The bool conversion uses Unity's object test, so a destroyed instance counts as absent.
         /// </summary>
-        public static bool IsActive => (bool)(UnityEngine.Object)Instance && Instance.stage >= RenderStage.Render;
-        public static bool IsCapturingActive => (bool)(UnityEngine.Object)Instance && Instance.stage >= RenderStage.Capture;
+        public static bool IsActive => Instance && Instance.stage >= RenderStage.Render;
+        public static bool IsCapturingActive => Instance && Instance.stage >= RenderStage.Capture;
         public bool IsRenderCancelled => _isRenderCancelled;
         public bool IsRenderFailed => _renderFailed;
         public bool IsRenderAborted => _isRenderCancelled || _renderFailed;
@@ -255,7 +255,7 @@ namespace ADOFAIRenderer.Core
             // The exchange hands the path to exactly one caller, so concurrent cleanups never
             // delete twice. Returns true only when something was deleted.
             string outputPath = Interlocked.Exchange(ref _incompleteOutputPath, null);
-            bool deleteDirectoryOnly = _incompleteOutputDirCreated;
+            bool directoryCreatedByRender = _incompleteOutputDirCreated;
             _incompleteOutputDirCreated = false;
             if (string.IsNullOrEmpty(outputPath))
                 return false;
@@ -277,7 +277,7 @@ namespace ADOFAIRenderer.Core
 
             // A directory is removed only when this render created it, so a directory that already
             // existed is never deleted recursively.
-            if (Directory.Exists(outputPath) && deleteDirectoryOnly)
+            if (Directory.Exists(outputPath) && directoryCreatedByRender)
             {
                 try
                 {
@@ -296,12 +296,12 @@ namespace ADOFAIRenderer.Core
         }
         private void Update()
         {
-            if (_renderSetup && (bool)(UnityEngine.Object)ADOBase.lm)
+            if (_renderSetup && ADOBase.lm)
                 ADOBase.lm.hideDifficultyUI = true;
 
             // Runs once, on the first Update after the game scene has finished loading.
             // _renderSetup is cleared at once so this block does not repeat.
-            if (_renderSetup && (bool)(UnityEngine.Object)scnGame.instance && !scnGame.instance.isLoading)
+            if (_renderSetup && scnGame.instance && !scnGame.instance.isLoading)
             {
                 _renderSetup = false;
                 scrCamera.instance.forceRTCam = true;
@@ -313,7 +313,7 @@ namespace ADOFAIRenderer.Core
                 scrConductor.currentPreset.inputOffset = 0;
                 RDC.auto = RenderContext.Auto;
                 AccessTools.Field(typeof(scrController), "disableCongratsMessage").SetValue(scrController.instance, true);
-                if ((bool)(UnityEngine.Object)scrController.instance)
+                if (scrController.instance)
                 {
                     scrController.instance.noFail = true;
                     scrController.instance.noFailInfiniteMargin = true;
@@ -474,10 +474,10 @@ namespace ADOFAIRenderer.Core
             // Render frames are mapped onto video frames. With 120 render FPS and 60 video FPS,
             // frames 0,1,2,3 map to 0,0,1,1, so only frames 0 and 2 are captured. VideoFPS is
             // capped at RenderFPS, so a video index is never skipped.
-            long frameIndex = frameCountForVideo++;
+            long renderFrameIndex = frameCountForVideo++;
             double renderFPS = Configuration.RenderFPS;
             double videoFPS = Math.Min(Configuration.VideoFPS, renderFPS);
-            long videoFrameIndex = (long)(((frameIndex) * videoFPS) / renderFPS);
+            long videoFrameIndex = (long)(((renderFrameIndex) * videoFPS) / renderFPS);
             if (videoFrameIndex <= lastVideoFrameIndex)
                 return;
 
@@ -491,7 +491,7 @@ namespace ADOFAIRenderer.Core
                 double videoTime = videoFPS > 0 ? videoFrameIndex / videoFPS : 0.0;
                 // Falls back to the unprocessed texture when the pipeline returns null.
                 frameToCapture = _frameHookPipeline.Process(
-                    texture, videoFrameIndex, frameIndex, videoTime,
+                    texture, videoFrameIndex, renderFrameIndex, videoTime,
                     renderFPS, videoFPS, GetActiveFrameHooks()) ?? texture;
             }
             _frameReader?.RequestFrameCapture(frameToCapture, videoFrameIndex);
@@ -512,7 +512,7 @@ namespace ADOFAIRenderer.Core
                 return;
             }
 
-            if ((bool)(UnityEngine.Object)Instance)
+            if (Instance)
                 Instance.levelPath = ADOBase.levelPath;
 
             scnEditor.instance.CheckUnsavedChanges(
@@ -700,13 +700,13 @@ namespace ADOFAIRenderer.Core
             try
             {
                 double actualVideoFPS = Math.Min(videoFPS, renderFPS);
-                var codecId = CodecUtil.AudioCodecMatch[Configuration.VideoConfig.Codec];
+                var audioCodecId = CodecUtil.AudioCodecMatch[Configuration.VideoConfig.Codec];
                 var audioSettings = Configuration.AudioConfig.RenderAudio ? new FFmpegNativeEncoder.AudioSettings
                 {
                     SampleRate = Configuration.AudioConfig.AudioSampleRate,
                     Channels = Configuration.AudioConfig.AudioChannels,
                     InputSampleFormat = AVSampleFormat.AV_SAMPLE_FMT_FLT,
-                    AudioCodecId = codecId,
+                    AudioCodecId = audioCodecId,
                     Bitrate = Configuration.AudioConfig.AudioBitrate
                 } : default(FFmpegNativeEncoder.AudioSettings?);
                 if (isPngMode)

@@ -47,7 +47,7 @@ namespace ADOFAIRenderer.Data
         /// <summary>
         /// 渲染结束后调整时间
         /// </summary>
-        public double DelayAfterEnd { get; set; } = 15f;
+        public double DelayAfterEnd { get; set; } = 15.0;
 
         /// <summary>
         /// 是否显示判定文本（Perfect, Early, Late, TooEarly, TooLate）
@@ -244,7 +244,7 @@ namespace ADOFAIRenderer.Data
         /// <summary>
         /// 关键帧间隔（秒）
         /// </summary>
-        public double KeyframeInterval { get; set; } = 2f;
+        public double KeyframeInterval { get; set; } = 2.0;
         
         /// <summary>
         /// 码率控制策略
@@ -319,7 +319,7 @@ namespace ADOFAIRenderer.Data
         }
 
         /// <summary>
-        /// 音频比特率（Bps）
+        /// 音频比特率（bps）
         /// </summary>
         public int AudioBitrate
         {

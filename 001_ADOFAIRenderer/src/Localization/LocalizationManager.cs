@@ -37,7 +37,7 @@ internal static class LocalizationManager
     public static SystemLanguage CurrentLanguage { get; private set; } = SystemLanguage.English;
 
     /// <summary>Active locale code, e.g. "en" or "ko".</summary>
-    public static string CurrentLocaleCode { get; private set; } = "en";
+    public static string CurrentLocaleCode { get; private set; } = FallbackLocaleCode;
 
     /// <summary>
     /// The static constructor guarantees locales are loaded before the first member is used.
@@ -191,7 +191,7 @@ internal static class LocalizationManager
 
     /// <summary>
     ///     Retrieves a translation and substitutes <c>{0}</c>, <c>{1}</c>, ... placeholders with the supplied
-    ///     arguments via <see cref="string.Format(string,object)" />.
+    ///     arguments via <see cref="string.Format(string,object[])" />.
     /// </summary>
     /// <param name="key">Translation key.</param>
     /// <param name="args">Values to substitute into the localized template.</param>
@@ -220,7 +220,7 @@ internal static class LocalizationManager
         return language switch
         {
             SystemLanguage.Korean => "ko",
-            _ => "en"
+            _ => FallbackLocaleCode
         };
     }
 
