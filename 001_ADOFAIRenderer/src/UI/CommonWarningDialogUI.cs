@@ -135,7 +135,7 @@ namespace ADOFAIRenderer.UI
 			// into two rows: a flexible text block on top and a fixed
 			// button row pinned to the bottom. The Text RT stretches to
 			// fill the content area above the buttons.
-			var contentLayout = ((Component)windowContent).gameObject.AddComponent<VerticalLayoutGroup>();
+			var contentLayout = windowContent.gameObject.AddComponent<VerticalLayoutGroup>();
 			contentLayout.spacing = 16f;
 			contentLayout.padding = new RectOffset(16, 16, 12, 12);
 			contentLayout.childControlWidth = true;
@@ -150,7 +150,7 @@ namespace ADOFAIRenderer.UI
 			descText.lineSpacing = 6f;
 			descText.color = new Color(0.88f, 0.88f, 0.88f, 1f);
 
-			var descLayout = ((Component)descText).gameObject.AddComponent<LayoutElement>();
+			var descLayout = descText.gameObject.AddComponent<LayoutElement>();
 			descLayout.flexibleWidth = 1f;
 			descLayout.flexibleHeight = 1f;
 
@@ -204,7 +204,7 @@ namespace ADOFAIRenderer.UI
 					btn.UpdateVisual(false);
 				}
 
-				var btnLayout = ((Component)btn.Rect).gameObject.AddComponent<LayoutElement>();
+				var btnLayout = btn.Rect.gameObject.AddComponent<LayoutElement>();
 				btnLayout.flexibleWidth = 1f;
 				btnLayout.preferredHeight = 40f;
 			}

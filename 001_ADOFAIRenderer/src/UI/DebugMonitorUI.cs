@@ -160,8 +160,8 @@ namespace ADOFAIRenderer.UI
 				lock (RenderManager.Instance.ImageQueue)
 					queueCount = RenderManager.Instance.ImageQueue.Count;
 			}
-			// With no RenderManager, 64 is shown as the limit.
-			sb.AppendLine($"• Queue: <b>{queueCount}</b> / {(RenderManager.Instance ? RenderManager.Instance.QueueFrameLimit : 64)} frames");
+			// With no RenderManager, MaxQueuedFrames is shown as the limit.
+			sb.AppendLine($"• Queue: <b>{queueCount}</b> / {(RenderManager.Instance ? RenderManager.Instance.QueueFrameLimit : RenderManager.MaxQueuedFrames)} frames");
 			sb.AppendLine($"• Rendered Frames: <b>{(RenderManager.Instance ? RenderManager.Instance.frameCount : 0)}</b>");
 			// framesSent is a long, and Interlocked.Read avoids a torn 64-bit read on 32-bit
 			// runtimes.

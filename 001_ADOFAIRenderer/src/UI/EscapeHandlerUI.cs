@@ -96,7 +96,7 @@ namespace ADOFAIRenderer.UI
 				_textComponent.text = $"<color=#FF5252>Cancelling in {remaining:F1}s..</color>\n" +
 									  $"<size=40><color=#DDDDDD>Hold Esc to cancel render</color></size>";
 
-				// Dynamic pulse scale effect
+				// Grows from 1.0 to 1.15 over the 3-second hold
 				float scale = 1f + (elapsed / 3f) * 0.15f;
 				_containerObj.transform.localScale = new Vector3(scale, scale, 1f);
 

@@ -20,10 +20,10 @@ namespace ADOFAIRenderer.UI
         /// <summary>The FFmpeg 7.1 libraries the bindings load: avcodec 61, avformat 61, avutil 59, swresample 5, swscale 8.</summary>
         private static string[] LibraryFiles()
         {
-            var libs = new[] { ("avcodec", 61), ("avformat", 61), ("avutil", 59), ("swresample", 5), ("swscale", 8) };
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return libs.Select(l => $"{l.Item1}-{l.Item2}.dll").ToArray();
-            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) return libs.Select(l => $"lib{l.Item1}.{l.Item2}.dylib").ToArray();
-            return libs.Select(l => $"lib{l.Item1}.so.{l.Item2}").ToArray();
+            var libs = new (string Name, int Major)[] { ("avcodec", 61), ("avformat", 61), ("avutil", 59), ("swresample", 5), ("swscale", 8) };
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows)) return libs.Select(l => $"{l.Name}-{l.Major}.dll").ToArray();
+            if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) return libs.Select(l => $"lib{l.Name}.{l.Major}.dylib").ToArray();
+            return libs.Select(l => $"lib{l.Name}.so.{l.Major}").ToArray();
         }
 
         public static bool CheckFFmpegExists() =>

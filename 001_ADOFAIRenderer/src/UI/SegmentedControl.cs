@@ -75,8 +75,6 @@ internal class SegmentedControl<T> : O5Object
 
     private void BuildSegments()
     {
-        O5Theme t = Ctx.Theme;
-
         var maskGO = new GameObject("MaskContainer");
         maskGO.transform.SetParent(Rect, false);
         var maskRect = maskGO.AddComponent<RectTransform>();
@@ -132,7 +130,7 @@ internal class SegmentedControl<T> : O5Object
 
             var label = labelGO.AddComponent<TextMeshProUGUI>();
             label.font = Ctx.Fonts.Regular;
-            label.fontSize = t.FontSizeBody;
+            label.fontSize = Ctx.Theme.FontSizeBody;
             label.alignment = TextAlignmentOptions.Center;
             label.characterSpacing = -1f;
             label.raycastTarget = false;

@@ -1259,7 +1259,7 @@ namespace ADOFAIRenderer.UI.Window
         }
 
         // Layout helpers
-        private static RectTransform[] CreateMultiColumnPanel(Transform parent, int columnCount, float spacing = 8f, float columnSpacing = 8f)
+        private static RectTransform[] CreateMultiColumnPanel(Transform parent, int columnCount, float spacing = 8f, float fieldSpacing = 8f)
         {
             // At least one column is required; zero or fewer throws.
             if (columnCount < 1)
@@ -1282,14 +1282,14 @@ namespace ADOFAIRenderer.UI.Window
             var columns = new RectTransform[columnCount];
             for (int i = 0; i < columnCount; i++)
             {
-                columns[i] = CreateColumn(panel.transform, $"Col{i + 1}", columnSpacing);
+                columns[i] = CreateColumn(panel.transform, $"Col{i + 1}", fieldSpacing);
             }
             return columns;
         }
 
-        private static (RectTransform, RectTransform) CreateTwoColumnPanel(Transform parent, float spacing = 8f, float columnSpacing = 8f)
+        private static (RectTransform, RectTransform) CreateTwoColumnPanel(Transform parent, float spacing = 8f, float fieldSpacing = 8f)
         {
-            RectTransform[] columns = CreateMultiColumnPanel(parent, 2, spacing, columnSpacing);
+            RectTransform[] columns = CreateMultiColumnPanel(parent, 2, spacing, fieldSpacing);
             return (columns[0], columns[1]);
         }
 
@@ -1347,9 +1347,9 @@ namespace ADOFAIRenderer.UI.Window
             return (card, body);
         }
 
-        private static TextMeshProUGUI CreateLabel(O5Context ctx, Transform parent, string textKey, float fontSize = 13f, bool noPad = true, Color? color = default)
+        private static TextMeshProUGUI CreateLabel(O5Context ctx, Transform parent, string textKey, float fontSize = 13f, bool bold = true, Color? color = default)
         {
-            TextMeshProUGUI label = O5Factory.ControlText(ctx, parent, fontSize, noPad);
+            TextMeshProUGUI label = O5Factory.ControlText(ctx, parent, fontSize, bold);
             label.text = LocalizationManager.Get(textKey);
             label.color = color ?? ctx.Theme.TextDim;
             LocalizedText.Bind(label, textKey);
