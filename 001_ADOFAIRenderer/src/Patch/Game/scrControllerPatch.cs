@@ -19,7 +19,7 @@ public static class scrControllerPatch
     public static bool PreventPause() => !RenderManager.IsActive;
 
     /// <summary>
-    /// 阻止渲染时马
+    /// 阻止渲染时传送
     /// </summary>
     [HarmonyPrefix]
     [HarmonyPatch("PortalTravelAction")]

@@ -17,7 +17,7 @@ public static class scrShowIfDebugPatch
     /// </summary>
     [HarmonyPostfix]
     [HarmonyPatch("Update")]
-    private static void IgnoreInput(Text ___txt, Color ___defaultColor)
+    private static void ShowRenderStatus(Text ___txt, Color ___defaultColor)
     {
         // Outside a render the game's debug text stays exactly as its own Update left it.
         if (!RenderManager.IsActive) return;
@@ -32,13 +32,13 @@ public static class scrShowIfDebugPatch
         // counts DelayAfterEnd down by the frames rendered past it.
         if (RenderManager.Instance && RenderManager.Instance.endFrame != -1)
         {
-            var FramesRemaining = RenderManager.Instance.frameCount - RenderManager.Instance.endFrame;
-            var SecondsRemaining = RenderManager.Instance.Configuration.DelayAfterEnd -
-                                   FramesRemaining / RenderManager.Instance.Configuration.RenderFPS;
+            var framesPastEnd = RenderManager.Instance.frameCount - RenderManager.Instance.endFrame;
+            var secondsRemaining = RenderManager.Instance.Configuration.DelayAfterEnd -
+                                   framesPastEnd / RenderManager.Instance.Configuration.RenderFPS;
             // Clamped so the label shows 0 rather than a negative wait once the delay has elapsed.
-            if (SecondsRemaining < 0) SecondsRemaining = 0;
+            if (secondsRemaining < 0) secondsRemaining = 0;
 
-            ___txt.text += string.Format("\nWaiting for {0:F1}s..", SecondsRemaining);
+            ___txt.text += string.Format("\nWaiting for {0:F1}s..", secondsRemaining);
         }
 
         ___txt.color = ___defaultColor;
