@@ -14,7 +14,8 @@ namespace ADOFAIRenderer.Util.Audio
 
         public AudioSyncCalculator(int sampleRate, double videoFps)
         {
-            // The frame rate as a fraction: den 1001 for the NTSC rates, else 1000 (millihertz).
+            // The frame rate as a fraction: den 1001 when fps * 1001 is whole (the NTSC and integer
+            // rates), else 1000 (millihertz).
             long den = System.Math.Abs(videoFps * 1001 - System.Math.Round(videoFps * 1001)) < 1e-6 ? 1001 : 1000;
             _fpsNum = (long)System.Math.Round(videoFps * den);
             _rateTimesDen = (long)sampleRate * den;

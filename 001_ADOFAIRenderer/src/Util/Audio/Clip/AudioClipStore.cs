@@ -61,8 +61,7 @@ internal sealed class AudioClipStore : IDisposable
 		{
 			while (!_stopRequested)
 			{
-				var loaded = LoadNext();
-				if (!loaded)
+				if (!LoadNext())
 				{
 					// Sleep until new work is requested; the timeout bounds teardown.
 					_serviceRequested.WaitOne(DecoderIdleWaitMs);
@@ -281,7 +280,7 @@ internal sealed class AudioClipStore : IDisposable
 			}
 		}
 		// Pool arrays all have this one size, so each costs 16 MiB (4194304 floats × 4 bytes).
-		var array = new float[4194304];
+		var array = new float[AudioClipSource.ChunkFloats];
 		AddAllocated(array.Length * 4L);
 		return array;
 	}

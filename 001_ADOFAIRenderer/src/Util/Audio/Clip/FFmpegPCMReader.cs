@@ -174,8 +174,7 @@ internal sealed class FFmpegPCMReader : IPCMReader
 		}
 		finally
 		{
-			var probePtr = probe;
-			ffmpeg.av_packet_free(&probePtr);
+			ffmpeg.av_packet_free(&probe);
 		}
 		// A stream with no packet timestamp is treated as starting at 0.
 		if (firstPts == ffmpeg.AV_NOPTS_VALUE) firstPts = 0;
@@ -217,9 +216,9 @@ internal sealed class FFmpegPCMReader : IPCMReader
 		// Seeks earlier by the lead frames plus the margin, clamped at 0. The backward flag then
 		// lands on a packet at or before that point, and Read drops the decoded frames before
 		// Position.
-		var audioFrame = ffmpeg.av_rescale_q(Math.Max(0, frame - _leadFrames - margin),
+		var ptsOffset = ffmpeg.av_rescale_q(Math.Max(0, frame - _leadFrames - margin),
 			new AVRational { num = 1, den = SampleRate }, _timeBase);
-		var target = _ptsOrigin + audioFrame;
+		var target = _ptsOrigin + ptsOffset;
 		var result = ffmpeg.av_seek_frame(_format, _streamIndex, target, ffmpeg.AVSEEK_FLAG_BACKWARD);
 		if (result < 0)
 		{

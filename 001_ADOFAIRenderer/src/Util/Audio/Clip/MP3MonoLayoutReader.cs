@@ -3,11 +3,11 @@ namespace ADOFAIRenderer.Util.Audio.Clip {
     // outer frame 2N holds inner sample N and outer frame 2N+1 is silence.
     // Seeks map outer frame F to inner frame ceil(F / 2).
     internal sealed class MP3MonoLayoutReader : IPCMReader {
+        private readonly IPCMReader _inner;
         /// <summary>
         /// Holds each mono sample pulled from the inner reader; it only grows, to the largest inner
         /// request so far.
         /// </summary>
-        private readonly IPCMReader _inner;
         private float[] _innerBuffer = System.Array.Empty<float>();
 
         public MP3MonoLayoutReader(IPCMReader inner) {

@@ -29,21 +29,21 @@ namespace ADOFAIRenderer.Util.Audio.Clip
 			InputRate = inputRate;
 			OutputRate = outputRate;
 
-			AVChannelLayout inLayout;
-			ffmpeg.av_channel_layout_default(&inLayout, channels);
+			AVChannelLayout layout;
+			ffmpeg.av_channel_layout_default(&layout, channels);
 			// Same mono/stereo layout, both in and out: we only change rate
 			// and keep interleaved float on both sides.
 			SwrContext* swr = null;
 			// libswresample takes the output layout, format and rate before the input ones, so
 			// outputRate comes ahead of inputRate here.
 			int rc = ffmpeg.swr_alloc_set_opts2(
-				&swr, &inLayout,
+				&swr, &layout,
 				AVSampleFormat.AV_SAMPLE_FMT_FLT, outputRate,
-				&inLayout,
+				&layout,
 				AVSampleFormat.AV_SAMPLE_FMT_FLT, inputRate,
 				0, null);
 			// The layout is released before the failure check, so it is freed on both paths.
-			ffmpeg.av_channel_layout_uninit(&inLayout);
+			ffmpeg.av_channel_layout_uninit(&layout);
 			if (rc < 0 || swr == null)
 				throw new System.InvalidOperationException(
 					$"swr_alloc_set_opts2 failed ({rc}).");
@@ -80,8 +80,7 @@ namespace ADOFAIRenderer.Util.Audio.Clip
 			// A null input is swapped for a real pointer because swr_convert treats a null input
 			// as a flush. With inputFrames 0 this only drains ready output and keeps the resampler
 			// usable.
-			var inBase = (byte*)(input != null ? input : &dummy);
-			byte* inPtr = inBase;
+			byte* inPtr = (byte*)(input != null ? input : &dummy);
 			var outPtr = (byte*)output;
 			int produced = ffmpeg.swr_convert(
 				_swr, &outPtr, outputCapacity, &inPtr, inputFrames);

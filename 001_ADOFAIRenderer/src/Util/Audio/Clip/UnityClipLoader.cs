@@ -26,14 +26,14 @@ namespace ADOFAIRenderer.Util.Audio.Clip
 			long samples = clip.samples;
 			// Example: a stereo clip gives 2,097,152 frames per chunk. Every chunk except the last
 			// holds exactly this many frames.
-			int chunk = 4 * 1024 * 1024 / channels;  // ~16 MB per GetData call
+			int framesPerChunk = 4 * 1024 * 1024 / channels;  // ~16 MB per GetData call
 			var chunks = new System.Collections.Generic.List<float[]>();
 			try
 			{
 				long offset = 0;
 				while (offset < samples)
 				{
-					int todo = (int)System.Math.Min((long)chunk,
+					int todo = (int)System.Math.Min(framesPerChunk,
 					                                samples - offset);
 					var arr = store.AllocateExactArray(todo * channels);
 					chunks.Add(arr);
@@ -44,7 +44,7 @@ namespace ADOFAIRenderer.Util.Audio.Clip
 							clip.loadState + ").");
 					// Advances by a full chunk even after a short last chunk; offset then reaches
 					// or passes samples and the loop ends.
-					offset += chunk;
+					offset += framesPerChunk;
 				}
 			}
 			catch
@@ -55,7 +55,7 @@ namespace ADOFAIRenderer.Util.Audio.Clip
 				throw;
 			}
 
-			return new MemoryPCMReader(chunks, chunk, channels, clip.frequency,
+			return new MemoryPCMReader(chunks, framesPerChunk, channels, clip.frequency,
 				samples, store.FreeExactArray);
 		}
 	}

@@ -219,7 +219,8 @@ namespace ADOFAIRenderer.Util.Audio.Mixer
             }
         }
 
-        // Outside the cached view only at the single frame where pitch pushed past the chunk overlap.
+        // Reached only for the last frame of the cached view, whose interpolation partner lies in the
+        // next chunk or past the clip end.
         private double ReadOutside(Voice voice, long frame, int channel)
         {
             AudioClipSource source = voice.Source;
