@@ -76,7 +76,7 @@ namespace ADOFAIRenderer.Util.FFmpeg
             TotalFrames = stream->nb_frames > 0 ? stream->nb_frames : (long)Math.Round(Duration * FPS);
 
             _pCodecContext = ffmpeg.avcodec_alloc_context3(decoder);
-            if ((IntPtr)_pCodecContext == IntPtr.Zero)
+            if (_pCodecContext == null)
             {
                 throw new Exception("Failed to allocate codec context.");
             }

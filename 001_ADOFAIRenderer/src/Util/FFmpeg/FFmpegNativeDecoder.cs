@@ -167,7 +167,7 @@ namespace ADOFAIRenderer.Util.FFmpeg
             for (int i = 0;; i++)
             {
                 AVCodecHWConfig* config = ffmpeg.avcodec_get_hw_config(decoder, i);
-                if ((IntPtr)config == IntPtr.Zero)
+                if (config == null)
                     break;
 
                 // Only configs usable through a device context are kept, since each candidate is
@@ -234,11 +234,11 @@ namespace ADOFAIRenderer.Util.FFmpeg
                     res = ffmpeg.av_hwdevice_ctx_create(&hwDeviceCtx, candidate.DeviceType, null, null, 0);
                 }
 
-                if (res < 0 || (IntPtr)hwDeviceCtx == IntPtr.Zero)
+                if (res < 0 || hwDeviceCtx == null)
                 {
                     // A failed create can still leave a non-null pointer, which is released here
                     // before moving on.
-                    if ((IntPtr)hwDeviceCtx != IntPtr.Zero)
+                    if (hwDeviceCtx != null)
                     {
                         ffmpeg.av_buffer_unref(&hwDeviceCtx);
                         hwDeviceCtx = null;
@@ -260,7 +260,7 @@ namespace ADOFAIRenderer.Util.FFmpeg
                 // separate one, so both have to be released (Dispose unrefs this one after freeing
                 // the codec context).
                 _pCodecContext->hw_device_ctx = ffmpeg.av_buffer_ref(_hwDeviceCtx);
-                if ((IntPtr)_pCodecContext->hw_device_ctx == IntPtr.Zero)
+                if (_pCodecContext->hw_device_ctx == null)
                 {
                     MelonLoader.Melon<RenderMod>.Logger.Warning($"[FFmpegNativeDecoder] Failed to reference HW device context for {candidate.DeviceType}. Retrying next candidate...");
                     AVBufferRef* hwDeviceCtxToUnref = _hwDeviceCtx;
@@ -284,13 +284,13 @@ namespace ADOFAIRenderer.Util.FFmpeg
                 }
 
                 MelonLoader.Melon<RenderMod>.Logger.Warning($"[FFmpegNativeDecoder] avcodec_open2 failed with HW device {candidate.DeviceType}: {GetFFmpegErrorString(openRes)}. Retrying next candidate...");
-                if ((IntPtr)_pCodecContext != IntPtr.Zero)
+                if (_pCodecContext != null)
                 {
                     AVCodecContext* ctxToFree = _pCodecContext;
                     ffmpeg.avcodec_free_context(&ctxToFree);
                     _pCodecContext = null;
                 }
-                if ((IntPtr)_hwDeviceCtx != IntPtr.Zero)
+                if (_hwDeviceCtx != null)
                 {
                     AVBufferRef* hwDeviceCtxToUnref = _hwDeviceCtx;
                     ffmpeg.av_buffer_unref(&hwDeviceCtxToUnref);
@@ -301,7 +301,7 @@ namespace ADOFAIRenderer.Util.FFmpeg
 
                 // Recreate codec context before trying the next candidate
                 _pCodecContext = ffmpeg.avcodec_alloc_context3(decoder);
-                if ((IntPtr)_pCodecContext == IntPtr.Zero)
+                if (_pCodecContext == null)
                 {
                     throw new Exception("Failed to re-allocate codec context during fallback.");
                 }
@@ -501,7 +501,7 @@ namespace ADOFAIRenderer.Util.FFmpeg
 
         private void ClearConvertedFramePointers()
         {
-            if ((IntPtr)_pConvertedFrame == IntPtr.Zero)
+            if (_pConvertedFrame == null)
             {
                 return;
             }
@@ -657,8 +657,7 @@ namespace ADOFAIRenderer.Util.FFmpeg
 
                 // A frame counts as "at" timeSeconds if its timestamp is no more than half a frame
                 // before it.
-                double epsilon = 0.5 / FPS;
-                double targetTargetIndexFloat = timeSeconds - epsilon;
+                double threshold = timeSeconds - 0.5 / FPS;
                 // Index of the first frame at or after timeSeconds minus half a frame. At 30 fps,
                 // 1.0 s and 1.01 s both give 30. The 1e-6 keeps a time lying exactly on a
                 // half-frame from moving to the next frame.
@@ -668,9 +667,9 @@ namespace ADOFAIRenderer.Util.FFmpeg
                     double cachedTs = GetFrameTimestamp(_pCachedFrame);
                     // A cached frame that starts within one frame after the window is already the
                     // requested one, so nothing is decoded.
-                    if (cachedTs >= targetTargetIndexFloat)
+                    if (cachedTs >= threshold)
                     {
-                        if (cachedTs - targetTargetIndexFloat < (1.0 / FPS))
+                        if (cachedTs - threshold < (1.0 / FPS))
                         {
                             // The cached frame is exactly the requested frame
                             return;

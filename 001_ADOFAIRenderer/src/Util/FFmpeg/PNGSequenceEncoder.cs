@@ -25,7 +25,7 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
     {
         /// <summary>Output video width (pixels).</summary>
         public int Width, Height;
-        /// <summary>Input pixel format of video frame (e.g., RGBA, BGRA).</summary>
+        /// <summary>Pixel format of the PNG files: RGBA, or RGB24 with the alpha dropped.</summary>
         public AVPixelFormat PixelFormat;
         /// <summary>Number of worker threads for image encoding.</summary>
         public int WorkerCount { get; set; }
@@ -124,13 +124,13 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
                 throw new Exception("PNG encoder (AV_CODEC_ID_PNG) was not found in the loaded FFmpeg library.");
             }
 
-            // 1. Initialize the optional audio sidecar container
+            // Initialize the optional audio sidecar container
             if (_settings.Audio.HasValue)
             {
                 InitializeAudioFile(_outputDirectory, _settings.Audio.Value);
             }
 
-            // 2. Spawn the PNG worker thread pool
+            // Spawn the PNG worker thread pool
             _abortCts    = new CancellationTokenSource();
             // Bounded at twice the worker count so memory stays capped: with 4 workers and
             // 1920x1080 RGB24, at most 8 * 6,220,800 bytes wait in the queue. A worker count of 0
@@ -192,8 +192,7 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
         if (pointer == IntPtr.Zero || length <= 0)
             return;
 
-        var ptr = (byte*)pointer.ToPointer();
-        EnqueueFrame(ptr, length, isColorConverted, flipVertically);
+        EnqueueFrame((byte*)pointer.ToPointer(), length, isColorConverted, flipVertically);
     }
 
     public void SendDataFromBuffer(byte[] buffer, int length,
@@ -220,10 +219,10 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
     {
         // Example: 1920x1080 is 2,073,600 pixels. An RGB24 output takes 6,220,800 bytes, while raw
         // RGBA input must supply 8,294,400.
-        int singleFrameSize = _settings.Width * _settings.Height;
-        int outputDataSize = singleFrameSize * _bytesPerPixel;   // conv-pixfmt bytes for this job
+        int pixelCount = _settings.Width * _settings.Height;
+        int outputDataSize = pixelCount * _bytesPerPixel;   // conv-pixfmt bytes for this job
         int expectedSize = isColorConverted ? outputDataSize
-            : singleFrameSize * 4;   // RGBA input size
+            : pixelCount * 4;   // RGBA input size
 
         // Longer buffers are accepted; only the first expectedSize bytes are read.
         if (length < expectedSize)
@@ -248,7 +247,7 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
                     byte* src = srcPtr;
                     byte* dst = dstPtr;
                     // Reads 4 bytes and writes 3 per pixel, discarding the fourth byte.
-                    for (int p = 0; p < singleFrameSize; p++)
+                    for (int p = 0; p < pixelCount; p++)
                     {
                         dst[0] = src[0];   // R
                         dst[1] = src[1];   // G
@@ -333,7 +332,7 @@ internal sealed unsafe partial class PNGSequenceEncoder : IRenderEncoder
             // encoding failed.
             ThrowIfWorkerFailed();
 
-            // 2. Audio edition: flush the audio encoder and write the trailer
+            // Flush the audio encoder and write the trailer
             lock (_audioLock)
             {
                 if (_audioEnabled)
