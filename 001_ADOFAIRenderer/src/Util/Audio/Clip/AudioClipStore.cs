@@ -291,16 +291,10 @@ internal sealed class AudioClipStore : IDisposable
 	/// </summary>
 	internal void ReturnChunkArray(float[] data)
 	{
-		if (_disposed)
-		{
-			AddAllocated(-((long)data.Length) * 4);
-			return;
-		}
-
 		lock (_poolLock)
 		{
-			// Checked again under the lock Dispose drains with, so an array returned while it
-			// drains is not pooled.
+			// Checked under the lock Dispose drains with, so an array returned while it drains is
+			// not pooled either.
 			if (_disposed) AddAllocated(-((long)data.Length) * 4);
 			else _chunkPool.Push(data);
 		}
